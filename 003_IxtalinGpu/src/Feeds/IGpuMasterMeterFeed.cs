@@ -1,0 +1,13 @@
+/*
+ * Exposes per-channel master peaks in dBFS and a clipping flag for meters.
+ */
+using Ixtalin.Multitrack;
+
+namespace Ixtalin.Gpu.Feeds;
+
+public interface IGpuMasterMeterFeed
+{
+    double LeftPeakDbfs { get; }
+    double RightPeakDbfs { get; }
+    bool IsClipping { get; }
+}
