@@ -4,7 +4,6 @@
  */
 using Ixtalin.Analysis.Pitch;
 using Ixtalin.Analysis.Spectrum;
-using Ixtalin.Multitrack;
 
 namespace Ixtalin.Gpu.Feeds;
 

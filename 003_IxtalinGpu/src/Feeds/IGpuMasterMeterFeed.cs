@@ -1,7 +1,6 @@
 /*
  * Exposes per-channel master peaks in dBFS and a clipping flag for meters.
  */
-using Ixtalin.Multitrack;
 
 namespace Ixtalin.Gpu.Feeds;
 

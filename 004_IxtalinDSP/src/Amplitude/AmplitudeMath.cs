@@ -14,8 +14,8 @@ public static class AmplitudeMath
 {
     public static double GetMultiplierAt(double timeSeconds, IReadOnlyList<AmplitudeOperation>? operations)
     {
-        var left = GetMultiplierAt(timeSeconds, operations, AudioChannelTarget.LeftOnly);
-        var right = GetMultiplierAt(timeSeconds, operations, AudioChannelTarget.RightOnly);
+        var left = GetMultiplierAt(timeSeconds, operations, AudioChannelTarget.Left);
+        var right = GetMultiplierAt(timeSeconds, operations, AudioChannelTarget.Right);
         // Root mean square of both sides: left 1.0 and right 0.0 give sqrt(0.5), about 0.707.
         return Math.Sqrt((left * left + right * right) * 0.5);
     }
@@ -92,8 +92,8 @@ public static class AmplitudeMath
 
         // Every channel index other than 0 is treated as the right side.
         var channel = channelIndex == 0
-            ? AudioChannelTarget.LeftOnly
-            : AudioChannelTarget.RightOnly;
+            ? AudioChannelTarget.Left
+            : AudioChannelTarget.Right;
 
         return GetMultiplierAt(timeSeconds, operations, channel);
     }

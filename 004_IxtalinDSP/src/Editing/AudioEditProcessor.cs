@@ -90,11 +90,11 @@ public sealed class AudioEditProcessor : IRealtimeSampleProcessor
         {
             for (var i = 0; i < channels; i++) samples[sampleIndex + i] = 0;
         }
-        else if (target == AudioChannelTarget.LeftOnly)
+        else if (target == AudioChannelTarget.Left)
         {
             samples[sampleIndex] = 0;
         }
-        else if (target == AudioChannelTarget.RightOnly && channels > 1)
+        else if (target == AudioChannelTarget.Right && channels > 1)
         {
             samples[sampleIndex + 1] = 0;
         }
@@ -119,17 +119,17 @@ public sealed class AudioEditProcessor : IRealtimeSampleProcessor
 
         switch (operation.ChannelTarget)
         {
-            case AudioChannelTarget.LeftOnly:
-                samples[sampleIndex] = ReadClipSample(clip, frame, 0, AudioChannelTarget.LeftOnly);
+            case AudioChannelTarget.Left:
+                samples[sampleIndex] = ReadClipSample(clip, frame, 0, AudioChannelTarget.Left);
                 break;
 
-            case AudioChannelTarget.RightOnly:
-                samples[sampleIndex + 1] = ReadClipSample(clip, frame, 1, AudioChannelTarget.RightOnly);
+            case AudioChannelTarget.Right:
+                samples[sampleIndex + 1] = ReadClipSample(clip, frame, 1, AudioChannelTarget.Right);
                 break;
 
             default:
-                samples[sampleIndex] = ReadClipSample(clip, frame, 0, AudioChannelTarget.LeftOnly);
-                samples[sampleIndex + 1] = ReadClipSample(clip, frame, 1, AudioChannelTarget.RightOnly);
+                samples[sampleIndex] = ReadClipSample(clip, frame, 0, AudioChannelTarget.Left);
+                samples[sampleIndex + 1] = ReadClipSample(clip, frame, 1, AudioChannelTarget.Right);
 
                 // Extra output channels ask for the same clip channel index, which ReadClipSample
                 // caps at the clip's last channel.
@@ -155,13 +155,13 @@ public sealed class AudioEditProcessor : IRealtimeSampleProcessor
         // the last clip channel. Example: a two-channel Stereo clip asked for channel 3 reads
         // channel 1.
         var sourceChannel =
-            clip.SourceTarget == AudioChannelTarget.LeftOnly
+            clip.SourceTarget == AudioChannelTarget.Left
                 ? 0
-                : clip.SourceTarget == AudioChannelTarget.RightOnly
+                : clip.SourceTarget == AudioChannelTarget.Right
                     ? Math.Min(1, clip.Channels - 1)
-                    : destinationTarget == AudioChannelTarget.LeftOnly
+                    : destinationTarget == AudioChannelTarget.Left
                         ? 0
-                        : destinationTarget == AudioChannelTarget.RightOnly
+                        : destinationTarget == AudioChannelTarget.Right
                             ? Math.Min(1, clip.Channels - 1)
                             : Math.Min(destinationChannel, clip.Channels - 1);
 

@@ -126,8 +126,8 @@ public static class EqualizerMath
             // When the stereo view shows an operation that affects only one channel,
             // display the average of the two channels.
             if (averageSingleChannelForStereoView &&
-                channelTarget == AudioChannelTarget.All &&
-                operation.ChannelTarget != AudioChannelTarget.All)
+                channelTarget == AudioChannelTarget.Stereo &&
+                operation.ChannelTarget != AudioChannelTarget.Stereo)
             {
                 // For example, a +6 dB left-only operation shows as +3 dB in the All view.
                 operationDb *= 0.5;
@@ -194,8 +194,8 @@ public static class EqualizerMath
         AudioChannelTarget operationTarget,
         AudioChannelTarget requestedTarget)
     {
-        if (operationTarget == AudioChannelTarget.All ||
-            requestedTarget == AudioChannelTarget.All)
+        if (operationTarget == AudioChannelTarget.Stereo ||
+            requestedTarget == AudioChannelTarget.Stereo)
         {
             return true;
         }

@@ -298,7 +298,7 @@ public sealed class EqualizerProcessor : IRealtimeSampleProcessor
             // Mono audio is processed whatever the target. Otherwise Left maps to channel 0, while
             // Right and any other non-All value map to channel 1. Channels above 1 are processed
             // only for All.
-            if (channels <= 1 || target == AudioChannelTarget.All)
+            if (channels <= 1 || target == AudioChannelTarget.Stereo)
             {
                 return true;
             }

@@ -210,7 +210,7 @@ public sealed class GpuAnalysisFeed : IGpuAnalysisFeed, IDisposable
                     positionSeconds,
                     spectrum.FrequenciesHz[i],
                     equalizerOperations,
-                    AudioChannelTarget.Master,
+                    AudioChannelTarget.Stereo,
                     48000,
                     true)
                 : 0;
@@ -241,7 +241,7 @@ public sealed class GpuAnalysisFeed : IGpuAnalysisFeed, IDisposable
             timeSeconds,
             frequencyHz,
             operations,
-            AudioChannelTarget.Master,
+            AudioChannelTarget.Stereo,
             48000,
             true);
     }

@@ -3,7 +3,6 @@
  */
 using Ixtalin.App.Services;
 using Ixtalin.Core.Diagnostics;
-using Ixtalin.Core.Enums;
 using System.Text.Json;
 
 namespace Ixtalin.App.Services;

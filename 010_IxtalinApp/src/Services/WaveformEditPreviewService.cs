@@ -65,7 +65,7 @@ public sealed class WaveformEditPreviewService : IWaveformEditPreviewService
             }
 
             // Kinds other than Mute and Paste, and a paste without a clip, are ignored.
-            if (operation.Kind != AudioEditOperationKind.Paste || operation.Clip is null)
+            if (operation.Kind != AudioEditOperationKind.PasteOverwrite || operation.Clip is null)
                 continue;
 
             ApplyPaste(
@@ -101,12 +101,12 @@ public sealed class WaveformEditPreviewService : IWaveformEditPreviewService
     {
         for (var index = startIndex; index < endIndex; index++)
         {
-            if (target is AudioChannelTarget.Both or AudioChannelTarget.Left)
+            if (target is AudioChannelTarget.Stereo or AudioChannelTarget.Left)
             {
                 ClearChannel(index,
                     leftMinimums, leftMaximums, leftBass, leftMid, leftHigh);
             }
-            if (target is AudioChannelTarget.Both or AudioChannelTarget.Right)
+            if (target is AudioChannelTarget.Stereo or AudioChannelTarget.Right)
             {
                 ClearChannel(index,
                     rightMinimums, rightMaximums, rightBass, rightMid, rightHigh);
@@ -153,7 +153,7 @@ public sealed class WaveformEditPreviewService : IWaveformEditPreviewService
                 0,
                 source.Count - 1);
 
-            if (operation.ChannelTarget is AudioChannelTarget.Both or AudioChannelTarget.Left)
+            if (operation.ChannelTarget is AudioChannelTarget.Stereo or AudioChannelTarget.Left)
             {
                 // A destination channel reads the opposite source channel only when the clip names
                 // that channel, so a clip from Left fills both sides from the left arrays.
@@ -166,7 +166,7 @@ public sealed class WaveformEditPreviewService : IWaveformEditPreviewService
                     sourceIsLeft ? source.LeftHigh : source.RightHigh,
                     leftMinimums, leftMaximums, leftBass, leftMid, leftHigh);
             }
-            if (operation.ChannelTarget is AudioChannelTarget.Both or AudioChannelTarget.Right)
+            if (operation.ChannelTarget is AudioChannelTarget.Stereo or AudioChannelTarget.Right)
             {
                 var sourceIsRight = clip.SourceTarget != AudioChannelTarget.Left;
                 CopyChannel(index, sourceIndex,
