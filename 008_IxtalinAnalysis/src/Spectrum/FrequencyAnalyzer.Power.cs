@@ -1,7 +1,9 @@
 /*
  * The per-block half of FrequencyAnalyzer. AccumulateInterpolatedDisplayPower applies a Hann window
- * to one channel's zero-padded block, transforms it, and adds to each display band the bin power
- * linearly interpolated at the band's centre frequency, scaled so a full-scale sine adds 1 (0 dB).
+ * to one channel's zero-padded block, transforms it, and adds to each display band the strongest
+ * bin power inside the band's slot (edges halfway between neighbouring centres on the log scale,
+ * the outer ones at 20 Hz and the top frequency); where a slot is narrower than one bin, the power
+ * is linearly interpolated at the band's centre. Powers are scaled so a full-scale sine adds 1.
  */
 using NAudio.Dsp;
 
@@ -33,6 +35,19 @@ public sealed partial class FrequencyAnalyzer
         double binHz = sampleRate / (double)fftLength;
         for (int band = 0; band < frequencies.Length; band++)
         {
+            double lower = band > 0 ? Math.Sqrt(frequencies[band - 1] * frequencies[band]) : MinimumFrequency;
+            double upper = band < frequencies.Length - 1 ? Math.Sqrt(frequencies[band] * frequencies[band + 1]) : maximumFrequency;
+            int firstBin = (int)Math.Ceiling(lower / binHz);
+            int lastBin = Math.Min(binCount, (int)Math.Floor(upper / binHz));
+            if (firstBin <= lastBin)
+            {
+                double strongest = 0.0;
+                for (int bin = firstBin; bin <= lastBin; bin++)
+                    strongest = Math.Max(strongest, BinPower(fft[bin]));
+                accumulatedDisplayPower[band] += strongest;
+                continue;
+            }
+
             double position = Math.Min(Math.Min(frequencies[band], maximumFrequency) / binHz, binCount);
             int below = (int)Math.Floor(position);
             int above = Math.Min(binCount, below + 1);
