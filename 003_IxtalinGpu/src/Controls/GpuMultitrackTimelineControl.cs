@@ -214,9 +214,9 @@ public sealed class GpuMultitrackTimelineControl : GLWpfControl
         var fill1 = new float[segments * 2 * 6];
         var line0 = new float[segments * 6];
         var line1 = new float[segments * 6];
-        var line = ToRgba(baseColor, clip.Selected ? .98f : .72f * muteAmount);
+        var line = ToRgba(baseColor, (clip.Selected ? .98f : .72f) * muteAmount);
         var edge = ToRgba(baseColor, .03f * muteAmount);
-        var fillColor = ToRgba(baseColor, clip.Selected ? .48f : .34f * muteAmount);
+        var fillColor = ToRgba(baseColor, (clip.Selected ? .48f : .34f) * muteAmount);
         var clipDuration = waveform.Duration.TotalSeconds;
 
         for (var i = 0; i < segments; i++)

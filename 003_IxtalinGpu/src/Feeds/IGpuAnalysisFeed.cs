@@ -13,7 +13,10 @@ namespace Ixtalin.Gpu.Feeds;
 /// </summary>
 public interface IGpuAnalysisFeed
 {
-    FrequencySpectrum LatestSpectrum { get; }
+    /// <summary>
+    /// Null until the first analysis of a loaded file completes.
+    /// </summary>
+    FrequencySpectrum? LatestSpectrum { get; }
     /// <summary>
     /// May be null, so callers must handle its absence.
     /// </summary>
