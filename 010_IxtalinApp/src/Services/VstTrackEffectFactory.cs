@@ -22,6 +22,19 @@ internal sealed class VstTrackEffectFactory(IAppSettingsService settings) : Ixta
     internal static IEnumerable<VstPluginEntry> Available(IAppSettingsService settings) =>
         settings.VstPlugins.Where(item => item.Enabled && item.Format == "VST3" && item.Architecture == "x64");
 
+    /// <summary>
+    /// Live playback of a setting instance with an open editor shares that editor's plugin, so
+    /// edits are heard at once; otherwise, and always offline, a freshly opened plugin is owned by
+    /// the processor. Failures throw, and the engine reports them as its effect warning.
+    /// </summary>
+    public Ixtalin.AudioEngine.Playback.IMultitrackEffect Create(VstEffectSetting setting, int sampleRate, bool offline)
+    {
+        if (!offline && _editors.TryGetValue(setting, out var editor))
+            return editor.RentProcessor();
+        var plugin = OpenAsync(settings, setting, sampleRate).GetAwaiter().GetResult();
+        return new Processor(plugin, plugin.Dispose);
+    }
+
     internal async Task<LiveEditor> OpenLiveEditorAsync(VstEffectSetting setting)
     {
         var plugin = await OpenAsync(settings, setting);
