@@ -980,8 +980,8 @@ public sealed class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Clamped to ±24 dB. Each accepted change is applied live to the current selection, unless the
-    /// change comes from ResetInteractiveGainEditor.
+    /// Clamped to ±24 dB. Each accepted change is applied live to the current selection, or to the
+    /// whole file without one, unless the change comes from ResetInteractiveGainEditor.
     /// </summary>
     public double AmplitudeGainDb
     {
@@ -1408,13 +1408,14 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     private void ApplyInteractiveGainFromSlider()
     {
-        if (!_playback.IsLoaded || !HasSelection)
+        if (!_playback.IsLoaded)
         {
             return;
         }
 
-        var selectionStart = TimeSpan.FromSeconds(WaveformSelectionStartSeconds);
-        var selectionEnd = TimeSpan.FromSeconds(WaveformSelectionEndSeconds);
+        // Without a selection the gain acts on the whole file in stereo, as the EQ path does.
+        var (selectionStart, selectionEnd) = GetAmplitudeTargetRange();
+        var channelTarget = HasSelection ? WaveformSelectionChannel : AudioChannelTarget.Stereo;
         if (selectionEnd <= selectionStart)
         {
             return;
@@ -1425,12 +1426,12 @@ public sealed class MainWindowViewModel : ObservableObject
         if (double.IsNaN(_interactiveGainStartSeconds)
             || Math.Abs(_interactiveGainStartSeconds - selectionStart.TotalSeconds) > 0.001
             || Math.Abs(_interactiveGainEndSeconds - selectionEnd.TotalSeconds) > 0.001
-            || _interactiveGainChannelTarget != WaveformSelectionChannel)
+            || _interactiveGainChannelTarget != channelTarget)
         {
             _interactiveGainOperationId = null;
             _interactiveGainStartSeconds = selectionStart.TotalSeconds;
             _interactiveGainEndSeconds = selectionEnd.TotalSeconds;
-            _interactiveGainChannelTarget = WaveformSelectionChannel;
+            _interactiveGainChannelTarget = channelTarget;
         }
 
         // A slider near 0 dB removes the bound operation instead of storing a neutral gain. With
@@ -1473,14 +1474,14 @@ public sealed class MainWindowViewModel : ObservableObject
         {
             // The undo snapshot is taken before the add, so one undo removes the whole live edit.
             PushUndoState();
-            var operation = AmplitudeOperation.Gain(selectionStart, selectionEnd, AmplitudeGainDb, null, WaveformSelectionChannel);
+            var operation = AmplitudeOperation.Gain(selectionStart, selectionEnd, AmplitudeGainDb, null, channelTarget);
             _amplitudeOperations.Add(operation);
             _interactiveGainOperationId = operation.Id;
         }
 
         MasterPreviewEnabled = true;
         RefreshProcessingState();
-        StatusText = $"Gain {AmplitudeGainDb:+0.0;-0.0;0.0} dB live auf {ChannelLabel(WaveformSelectionChannel)} angewendet.";
+        StatusText = $"Gain {AmplitudeGainDb:+0.0;-0.0;0.0} dB live auf {ChannelLabel(channelTarget)} angewendet.";
     }
 
     /// <summary>
@@ -3199,7 +3200,7 @@ public sealed class MainWindowViewModel : ObservableObject
                     = new(ReferenceEqualityComparer.Instance);
                 if (VstEffects is { } factory)
                     foreach (var effect in mix.SelectMany(clip => clip.Effects ?? [])
-                        .Distinct(ReferenceEqualityComparer.Instance))
+                        .Distinct<VstEffectSetting>(ReferenceEqualityComparer.Instance))
                     {
                         token.ThrowIfCancellationRequested();
                         settings[effect] = await factory.CaptureAsync(effect);
