@@ -4,7 +4,10 @@
  * the GPU analysis and meter feeds, a two-pass close confirmation and the saved window placement.
  * The handlers cover fading the EQ sliders on hover, dragging media from the pool onto tracks, the
  * track and pool buttons, and one effects window per track. The effects windows are tracked in a
- * dictionary and closed when their track leaves the mix.
+ * dictionary and closed when their track leaves the mix. Two transparent overlays take the mouse
+ * for the GPU views, which ignore it: over the waveform they seek, select and zoom; over the
+ * timeline they select, move and drop clips, edit volume and pan automation, and draw the mix
+ * lines and group frames the GPU timeline does not.
  */
 using System;
 using System.Collections.Generic;
@@ -18,7 +21,9 @@ using System.Windows.Threading;
 using Ixtalin.App.Services;
 using Ixtalin.App.ViewModels;
 using Ixtalin.App.Windows;
+using Ixtalin.Core.Audio;
 using Ixtalin.Gpu.Feeds;
+using Ixtalin.Multitrack.Rendering;
 
 namespace Ixtalin.App;
 
@@ -43,6 +48,9 @@ public partial class MainWindow : Window
   // lastVisibleState keeps the last non-minimized state, so a window closed while minimized still
   // saves whether it was maximized.
   InitializeComponent();DataContext=viewModel;RestoreWindowPlacement(settings.MainWindowPlacement);var lastVisibleState=WindowState;
+  // The overlays redraw what depends on the view: the waveform selection and the timeline marks.
+  viewModel.PropertyChanged+=(_,args)=>{if(args.PropertyName is nameof(MainWindowViewModel.WaveformSelectionStartSeconds) or nameof(MainWindowViewModel.WaveformSelectionEndSeconds) or nameof(MainWindowViewModel.WaveformSelectionChannel) or nameof(MainWindowViewModel.WaveformZoom) or nameof(MainWindowViewModel.WaveformViewStartSeconds) or nameof(MainWindowViewModel.WaveformData))UpdateWaveformSelection();};
+  viewModel.Multitrack.PropertyChanged+=(_,args)=>{if(args.PropertyName==nameof(MultitrackEditorViewModel.RenderScene))RedrawTimelineMarks();};
   StateChanged+=(_,_)=>{if(WindowState!=WindowState.Minimized)lastVisibleState=WindowState;};
   var closeApproved=false;var checkingClose=false;
   // The first pass always cancels the close and waits for confirmation, and checkingClose ignores
@@ -257,5 +265,254 @@ public partial class MainWindow : Window
  // Mirrors the header scroll offset into the view model.
  if (DataContext is MainWindowViewModel viewModel)
  viewModel.Multitrack.VerticalScrollOffset = e.VerticalOffset;
+ }
+ private void CloseWindow_Click(object sender,RoutedEventArgs e)=>Close();
+ /// <summary>
+ /// Clears the volume curve of the context menu's track, or its pan curve when the item's Tag is "Pan".
+ /// </summary>
+ private void ClearAutomation_Click(object sender,RoutedEventArgs e)
+ {
+ if(DataContext is MainWindowViewModel viewModel&&sender is FrameworkElement{DataContext:MultitrackTrackViewModel track}element)
+ viewModel.Multitrack.ClearAutomation(track,Equals(element.Tag,"Pan"));
+ }
+ /// <summary>
+ /// Press time and pixel of a waveform drag; null while no button is down.
+ /// </summary>
+ private (double Seconds,double X)? _waveformPress;
+ /// <summary>
+ /// Mirrors GpuWaveformControl: the visible span is the duration over the zoom, and the view start
+ /// is kept inside the file. With 60 s at zoom 4 and x at half the width, a start of 10 s gives 17.5 s.
+ /// </summary>
+ private (double Start,double Visible,double Duration)? WaveformView()
+ {
+  if(DataContext is not MainWindowViewModel viewModel||viewModel.WaveformData is not{}data||data.Duration<=TimeSpan.Zero)return null;
+  var duration=data.Duration.TotalSeconds;var visible=duration/Math.Clamp(viewModel.WaveformZoom,1,256);
+  return(Math.Clamp(viewModel.WaveformViewStartSeconds,0,Math.Max(0,duration-visible)),visible,duration);
+ }
+ private double WaveformTimeAt(double x,(double Start,double Visible,double Duration)view)=>
+  Math.Clamp(view.Start+x/Math.Max(1,WaveformOverlay.ActualWidth)*view.Visible,0,view.Duration);
+ private void WaveformOverlay_MouseLeftButtonDown(object sender,MouseButtonEventArgs e)
+ {
+  if(WaveformView() is not{}view)return;
+  var x=e.GetPosition(WaveformOverlay).X;_waveformPress=(WaveformTimeAt(x,view),x);
+  WaveformOverlay.Focus();WaveformOverlay.CaptureMouse();e.Handled=true;
+ }
+ /// <summary>
+ /// Dragging marks the range between press and pointer, earlier end first, because the view
+ /// model does not order them.
+ /// </summary>
+ private void WaveformOverlay_MouseMove(object sender,MouseEventArgs e)
+ {
+  if(_waveformPress is not{}press||DataContext is not MainWindowViewModel viewModel||WaveformView() is not{}view)return;
+  var x=e.GetPosition(WaveformOverlay).X;if(Math.Abs(x-press.X)<SystemParameters.MinimumHorizontalDragDistance)return;
+  var time=WaveformTimeAt(x,view);
+  viewModel.WaveformSelectionStartSeconds=Math.Min(press.Seconds,time);viewModel.WaveformSelectionEndSeconds=Math.Max(press.Seconds,time);
+ }
+ /// <summary>
+ /// A release close to the press is a click, which seeks there.
+ /// </summary>
+ private void WaveformOverlay_MouseLeftButtonUp(object sender,MouseButtonEventArgs e)
+ {
+  if(_waveformPress is not{}press)return;
+  _waveformPress=null;WaveformOverlay.ReleaseMouseCapture();
+  if(DataContext is MainWindowViewModel viewModel&&Math.Abs(e.GetPosition(WaveformOverlay).X-press.X)<SystemParameters.MinimumHorizontalDragDistance)viewModel.WaveformPositionSeconds=press.Seconds;
+ }
+ /// <summary>
+ /// Ctrl+wheel zooms by 1.25 per notch; the plain wheel scrolls a tenth of the visible span.
+ /// </summary>
+ private void WaveformOverlay_MouseWheel(object sender,MouseWheelEventArgs e)
+ {
+  if(DataContext is not MainWindowViewModel viewModel||WaveformView() is not{}view)return;
+  if((Keyboard.Modifiers&ModifierKeys.Control)!=0)viewModel.WaveformZoom*=e.Delta>0?1.25:0.8;
+  else viewModel.WaveformViewStartSeconds=Math.Clamp(view.Start-Math.Sign(e.Delta)*view.Visible*0.1,0,Math.Max(0,view.Duration-view.Visible));
+  e.Handled=true;
+ }
+ private void WaveformOverlay_SizeChanged(object sender,SizeChangedEventArgs e)=>UpdateWaveformSelection();
+ /// <summary>
+ /// Places the selection highlight over the waveform area below the 28 px ruler: the upper half for
+ /// the left channel, the lower half for the right one, both for stereo.
+ /// </summary>
+ private void UpdateWaveformSelection()
+ {
+  if(DataContext is not MainWindowViewModel viewModel||!viewModel.HasSelection||WaveformView() is not{}view){WaveformSelection.Visibility=Visibility.Collapsed;return;}
+  var width=WaveformOverlay.ActualWidth;var area=Math.Max(0,WaveformOverlay.ActualHeight-32);
+  var left=Math.Clamp((viewModel.WaveformSelectionStartSeconds-view.Start)/view.Visible*width,0,width);
+  var right=Math.Clamp((viewModel.WaveformSelectionEndSeconds-view.Start)/view.Visible*width,0,width);
+  var half=viewModel.WaveformSelectionChannel!=AudioChannelTarget.Stereo;
+  WaveformSelection.Margin=new Thickness(left,viewModel.WaveformSelectionChannel==AudioChannelTarget.Right?28+area/2:28,0,0);
+  WaveformSelection.Width=right-left;WaveformSelection.Height=half?area/2:area;
+  WaveformSelection.Visibility=right>left?Visibility.Visible:Visibility.Collapsed;
+ }
+ /// <summary>
+ /// Height of the GPU timeline's ruler strip; track rows start below it.
+ /// </summary>
+ private const double TimelineRulerHeight=28;
+ private IReadOnlyDictionary<Guid,double>? _moveStarts;
+ private IReadOnlyDictionary<Guid,int>? _moveRows;
+ private Point _movePress;
+ private int _moveRow;
+ private double _moveSecondsPerPixel;
+ /// <summary>
+ /// BeginInteractiveMove is called once, on the first movement past the drag threshold.
+ /// </summary>
+ private bool _moveBegun;
+ private MultitrackTrackViewModel? _mixLineTrack;
+ private bool _mixLinePan;
+ private AutomationPoint? _mixLinePoint;
+ /// <summary>
+ /// Mirrors GpuMultitrackTimelineControl: time runs across the visible span, and rows of at least
+ /// 24 px start below the ruler, shifted by the vertical scroll.
+ /// </summary>
+ private (double Seconds,int Row,double RowTop,double RowHeight) TimelineAt(MultitrackRenderScene scene,Point point)
+ {
+  var rowHeight=Math.Max(24,scene.TrackHeightPixels);
+  var row=(int)Math.Floor((point.Y-TimelineRulerHeight+scene.VerticalScrollOffsetPixels)/rowHeight);
+  return(scene.ViewStartSeconds+point.X/Math.Max(1,TimelineOverlay.ActualWidth)*scene.VisibleDurationSeconds,row,TimelineRulerHeight+row*rowHeight-scene.VerticalScrollOffsetPixels,rowHeight);
+ }
+ private double TimelineX(MultitrackRenderScene scene,double seconds)=>(seconds-scene.ViewStartSeconds)/Math.Max(.001,scene.VisibleDurationSeconds)*TimelineOverlay.ActualWidth;
+ /// <summary>
+ /// A mix line shows the track level plus its automation, placed by TrackMixLines as the GPU view
+ /// applies it to the waveform.
+ /// </summary>
+ private static double MixLineY(MultitrackTrackViewModel track,bool pan,double seconds,double rowTop,double rowHeight)=>rowTop+rowHeight*(pan
+  ?TrackMixLines.PanPosition(track.Pan+AutomationCurve.Evaluate(track.Model.PanAutomation,seconds))
+  :TrackMixLines.VolumePosition(track.VolumeDb+AutomationCurve.Evaluate(track.Model.VolumeAutomation,seconds)));
+ /// <summary>
+ /// The automation value is an offset to the track's own level, so the level is taken off the
+ /// position's absolute value.
+ /// </summary>
+ private static double MixLineValue(MultitrackTrackViewModel track,bool pan,double fraction)=>pan?TrackMixLines.PanAt(fraction)-track.Pan:TrackMixLines.VolumeAt(fraction)-track.VolumeDb;
+ /// <summary>
+ /// The ruler and empty space seek; a press within 4 px of a mix line starts a point drag; a press
+ /// on a clip selects it (Ctrl toggles) and prepares a move. An already selected clip keeps the
+ /// selection, so a multi-clip drag moves every selected clip.
+ /// </summary>
+ private void TimelineOverlay_MouseLeftButtonDown(object sender,MouseButtonEventArgs e)
+ {
+  if(DataContext is not MainWindowViewModel viewModel)return;
+  var multitrack=viewModel.Multitrack;var scene=multitrack.RenderScene;var point=e.GetPosition(TimelineOverlay);var(seconds,row,rowTop,rowHeight)=TimelineAt(scene,point);
+  TimelineOverlay.Focus();e.Handled=true;
+  if(point.Y<TimelineRulerHeight||row<0||row>=multitrack.Tracks.Count){multitrack.RequestSeek(seconds);return;}
+  var track=multitrack.Tracks[row];
+  foreach(var pan in new[]{false,true})
+   if(Math.Abs(MixLineY(track,pan,seconds,rowTop,rowHeight)-point.Y)<=4)
+   {
+    multitrack.BeginMixLineEdit();_mixLineTrack=track;_mixLinePan=pan;
+    _mixLinePoint=multitrack.SetAutomationPoint(track,pan,null,seconds,MixLineValue(track,pan,(point.Y-rowTop)/rowHeight));
+    TimelineOverlay.CaptureMouse();return;
+   }
+  if(multitrack.HitTest(seconds,row) is not{}hit){multitrack.ClearSelection();multitrack.RequestSeek(seconds);return;}
+  var clip=hit.Item1;
+  var toggle=(Keyboard.Modifiers&ModifierKeys.Control)!=0;
+  if(toggle||!clip.IsSelected)multitrack.SelectClip(clip.Id,toggle);
+  if(!clip.IsSelected)return;
+  _moveStarts=multitrack.CaptureSelectedStarts();_moveRows=multitrack.CaptureSelectedTrackIndices();_movePress=point;_moveRow=row;_moveBegun=false;
+  _moveSecondsPerPixel=scene.VisibleDurationSeconds/Math.Max(1,TimelineOverlay.ActualWidth);
+  TimelineOverlay.CaptureMouse();
+ }
+ /// <summary>
+ /// Each move previews from the starts and rows captured at the press, never from fresh ones. A
+ /// point drag passes the last returned point back, which turns the call into a move of it.
+ /// </summary>
+ private void TimelineOverlay_MouseMove(object sender,MouseEventArgs e)
+ {
+  if(DataContext is not MainWindowViewModel viewModel||!TimelineOverlay.IsMouseCaptured)return;
+  var multitrack=viewModel.Multitrack;var point=e.GetPosition(TimelineOverlay);var(seconds,row,_,rowHeight)=TimelineAt(multitrack.RenderScene,point);
+  if(_mixLineTrack is{}track)
+  {
+   var trackTop=TimelineRulerHeight+multitrack.Tracks.IndexOf(track)*rowHeight-multitrack.RenderScene.VerticalScrollOffsetPixels;
+   _mixLinePoint=multitrack.SetAutomationPoint(track,_mixLinePan,_mixLinePoint,seconds,MixLineValue(track,_mixLinePan,(point.Y-trackTop)/rowHeight));
+   return;
+  }
+  if(_moveStarts==null||_moveRows==null)return;
+  if(!_moveBegun)
+  {
+   if(Math.Abs(point.X-_movePress.X)<SystemParameters.MinimumHorizontalDragDistance&&Math.Abs(point.Y-_movePress.Y)<SystemParameters.MinimumVerticalDragDistance)return;
+   multitrack.BeginInteractiveMove();_moveBegun=true;
+  }
+  multitrack.PreviewMoveSelection(_moveStarts,_moveRows,(point.X-_movePress.X)*_moveSecondsPerPixel,row-_moveRow);
+ }
+ private void TimelineOverlay_MouseLeftButtonUp(object sender,MouseButtonEventArgs e){EndTimelineGesture();TimelineOverlay.ReleaseMouseCapture();}
+ private void TimelineOverlay_LostMouseCapture(object sender,MouseEventArgs e)=>EndTimelineGesture();
+ /// <summary>
+ /// A begun move is committed even when capture is lost, because the clips have already moved
+ /// and the undo entry is already recorded.
+ /// </summary>
+ private void EndTimelineGesture()
+ {
+  if(_moveBegun&&DataContext is MainWindowViewModel viewModel)viewModel.Multitrack.CommitInteractiveMove();
+  _moveBegun=false;_moveStarts=null;_moveRows=null;_mixLineTrack=null;_mixLinePoint=null;
+ }
+ /// <summary>
+ /// Removes the volume or pan point within 5 px of the pointer, if any.
+ /// </summary>
+ private void TimelineOverlay_MouseRightButtonDown(object sender,MouseButtonEventArgs e)
+ {
+  if(DataContext is not MainWindowViewModel viewModel)return;
+  var multitrack=viewModel.Multitrack;var scene=multitrack.RenderScene;var point=e.GetPosition(TimelineOverlay);var(_,row,rowTop,rowHeight)=TimelineAt(scene,point);
+  if(point.Y<TimelineRulerHeight||row<0||row>=multitrack.Tracks.Count)return;
+  var track=multitrack.Tracks[row];
+  foreach(var pan in new[]{false,true})
+   if((pan?track.Model.PanAutomation:track.Model.VolumeAutomation).FirstOrDefault(candidate=>Math.Abs(TimelineX(scene,candidate.TimeSeconds)-point.X)<=5&&Math.Abs(MixLineY(track,pan,candidate.TimeSeconds,rowTop,rowHeight)-point.Y)<=5) is{}hit)
+   {multitrack.RemoveAutomationPoint(track,pan,hit);e.Handled=true;return;}
+ }
+ /// <summary>
+ /// A pool item or file dropped on the timeline lands on the row and time under the pointer; the
+ /// view model clamps the row and snaps the time.
+ /// </summary>
+ private void TimelineOverlay_Drop(object sender,DragEventArgs e)
+ {
+  if(DataContext is not MainWindowViewModel viewModel||!TryGetDraggedMediaFile(e.Data,out var filePath))return;
+  var(seconds,row,_,_)=TimelineAt(viewModel.Multitrack.RenderScene,e.GetPosition(TimelineOverlay));
+  viewModel.Multitrack.AddClipFromPool(filePath,row,seconds);e.Handled=true;
+ }
+ /// <summary>
+ /// Ctrl+wheel zooms, Shift+wheel scrolls a tenth of the visible span, and the plain wheel scrolls
+ /// the track headers, whose ScrollChanged moves the timeline rows with them.
+ /// </summary>
+ private void TimelineOverlay_MouseWheel(object sender,MouseWheelEventArgs e)
+ {
+  if(DataContext is not MainWindowViewModel viewModel)return;
+  var multitrack=viewModel.Multitrack;
+  if((Keyboard.Modifiers&ModifierKeys.Control)!=0)multitrack.Zoom*=e.Delta>0?1.25:0.8;
+  else if((Keyboard.Modifiers&ModifierKeys.Shift)!=0)multitrack.ViewStartSeconds-=Math.Sign(e.Delta)*multitrack.VisibleDurationSeconds*0.1;
+  else TrackHeaderScroll.ScrollToVerticalOffset(TrackHeaderScroll.VerticalOffset-e.Delta);
+  e.Handled=true;
+ }
+ private void TimelineOverlay_SizeChanged(object sender,SizeChangedEventArgs e)=>RedrawTimelineMarks();
+ /// <summary>
+ /// Redraws, for each visible track, its volume line (accent) and pan line (muted) sampled every
+ /// 4 px, a dot per automation point, and a frame in the group colour around each grouped clip.
+ /// </summary>
+ private void RedrawTimelineMarks()
+ {
+  TimelineOverlay.Children.Clear();
+  if(DataContext is not MainWindowViewModel viewModel||TimelineOverlay.ActualWidth<=1)return;
+  var multitrack=viewModel.Multitrack;var scene=multitrack.RenderScene;var width=TimelineOverlay.ActualWidth;var rowHeight=Math.Max(24,scene.TrackHeightPixels);
+  for(var row=0;row<multitrack.Tracks.Count;row++)
+  {
+   var track=multitrack.Tracks[row];var rowTop=TimelineRulerHeight+row*rowHeight-scene.VerticalScrollOffsetPixels;
+   if(rowTop+rowHeight<=TimelineRulerHeight||rowTop>=TimelineOverlay.ActualHeight)continue;
+   foreach(var pan in new[]{false,true})
+   {
+    var brushKey=pan?"MutedTextBrush":"AccentBrush";
+    var line=new System.Windows.Shapes.Polyline{StrokeThickness=1.2,IsHitTestVisible=false};line.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty,brushKey);
+    for(var x=0.0;x<=width+4;x+=4)line.Points.Add(new Point(x,MixLineY(track,pan,scene.ViewStartSeconds+x/width*scene.VisibleDurationSeconds,rowTop,rowHeight)));
+    TimelineOverlay.Children.Add(line);
+    foreach(var automationPoint in pan?track.Model.PanAutomation:track.Model.VolumeAutomation)
+    {
+     var dot=new System.Windows.Shapes.Ellipse{Width=7,Height=7,IsHitTestVisible=false};dot.SetResourceReference(System.Windows.Shapes.Shape.FillProperty,brushKey);
+     Canvas.SetLeft(dot,TimelineX(scene,automationPoint.TimeSeconds)-3.5);Canvas.SetTop(dot,MixLineY(track,pan,automationPoint.TimeSeconds,rowTop,rowHeight)-3.5);TimelineOverlay.Children.Add(dot);
+    }
+   }
+   foreach(var clip in track.Clips)
+   {
+    if(clip.GroupId is not{}groupId)continue;
+    var left=Math.Max(-4,TimelineX(scene,clip.StartSeconds));var right=Math.Min(width+4,TimelineX(scene,clip.EndSeconds));if(right<=left)continue;
+    var argb=multitrack.GroupColor(groupId);
+    var frame=new System.Windows.Shapes.Rectangle{Width=right-left,Height=Math.Max(1,rowHeight-10),StrokeThickness=2,IsHitTestVisible=false,Stroke=new SolidColorBrush(Color.FromArgb((byte)(argb>>24),(byte)(argb>>16),(byte)(argb>>8),(byte)argb))};
+    Canvas.SetLeft(frame,left);Canvas.SetTop(frame,rowTop+5);TimelineOverlay.Children.Add(frame);
+   }
+  }
  }
 }
