@@ -276,9 +276,11 @@ public partial class MainWindow : Window
  viewModel.Multitrack.ClearAutomation(track,Equals(element.Tag,"Pan"));
  }
  /// <summary>
- /// Press time and pixel of a waveform drag; null while no button is down.
+ /// Press time and pixel of a waveform gesture; null while no button is down. Dragging turns true
+ /// once the pointer has left the press by the drag threshold, and the gesture is then a selection.
  /// </summary>
  private (double Seconds,double X)? _waveformPress;
+ private bool _waveformDragging;
  /// <summary>
  /// Mirrors GpuWaveformControl: the visible span is the duration over the zoom, and the view start
  /// is kept inside the file. With 60 s at zoom 4 and x at half the width, a start of 10 s gives 17.5 s.
@@ -294,7 +296,7 @@ public partial class MainWindow : Window
  private void WaveformOverlay_MouseLeftButtonDown(object sender,MouseButtonEventArgs e)
  {
   if(WaveformView() is not{}view)return;
-  var x=e.GetPosition(WaveformOverlay).X;_waveformPress=(WaveformTimeAt(x,view),x);
+  var x=e.GetPosition(WaveformOverlay).X;_waveformPress=(WaveformTimeAt(x,view),x);_waveformDragging=false;
   WaveformOverlay.Focus();WaveformOverlay.CaptureMouse();e.Handled=true;
  }
  /// <summary>
@@ -304,18 +306,18 @@ public partial class MainWindow : Window
  private void WaveformOverlay_MouseMove(object sender,MouseEventArgs e)
  {
   if(_waveformPress is not{}press||DataContext is not MainWindowViewModel viewModel||WaveformView() is not{}view)return;
-  var x=e.GetPosition(WaveformOverlay).X;if(Math.Abs(x-press.X)<SystemParameters.MinimumHorizontalDragDistance)return;
+  var x=e.GetPosition(WaveformOverlay).X;_waveformDragging|=Math.Abs(x-press.X)>=SystemParameters.MinimumHorizontalDragDistance;if(!_waveformDragging)return;
   var time=WaveformTimeAt(x,view);
   viewModel.WaveformSelectionStartSeconds=Math.Min(press.Seconds,time);viewModel.WaveformSelectionEndSeconds=Math.Max(press.Seconds,time);
  }
  /// <summary>
- /// A release close to the press is a click, which seeks there.
+ /// A release without a drag is a click, which seeks to the pressed time.
  /// </summary>
  private void WaveformOverlay_MouseLeftButtonUp(object sender,MouseButtonEventArgs e)
  {
   if(_waveformPress is not{}press)return;
   _waveformPress=null;WaveformOverlay.ReleaseMouseCapture();
-  if(DataContext is MainWindowViewModel viewModel&&Math.Abs(e.GetPosition(WaveformOverlay).X-press.X)<SystemParameters.MinimumHorizontalDragDistance)viewModel.WaveformPositionSeconds=press.Seconds;
+  if(!_waveformDragging&&DataContext is MainWindowViewModel viewModel)viewModel.WaveformPositionSeconds=press.Seconds;
  }
  /// <summary>
  /// Ctrl+wheel zooms by 1.25 per notch; the plain wheel scrolls a tenth of the visible span.
