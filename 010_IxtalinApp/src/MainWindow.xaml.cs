@@ -262,8 +262,9 @@ public partial class MainWindow : Window
  }
  private void TrackHeaderScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
  {
- // Mirrors the header scroll offset into the view model.
- if (DataContext is MainWindowViewModel viewModel)
+ // Mirrors the header scroll offset into the view model. The event bubbles, so the ScrollViewers
+ // inside the headers' text and combo boxes are left out.
+ if (ReferenceEquals(e.OriginalSource, sender) && DataContext is MainWindowViewModel viewModel)
  viewModel.Multitrack.VerticalScrollOffset = e.VerticalOffset;
  }
  private void CloseWindow_Click(object sender,RoutedEventArgs e)=>Close();
@@ -329,6 +330,10 @@ public partial class MainWindow : Window
   else viewModel.WaveformViewStartSeconds=Math.Clamp(view.Start-Math.Sign(e.Delta)*view.Visible*0.1,0,Math.Max(0,view.Duration-view.Visible));
   e.Handled=true;
  }
+ /// <summary>
+ /// A capture lost mid-drag (another window, a dialog) ends the gesture without a seek.
+ /// </summary>
+ private void WaveformOverlay_LostMouseCapture(object sender,MouseEventArgs e)=>_waveformPress=null;
  private void WaveformOverlay_SizeChanged(object sender,SizeChangedEventArgs e)=>UpdateWaveformSelection();
  /// <summary>
  /// Places the selection highlight over the waveform area below the 28 px ruler: the upper half for

@@ -24,11 +24,13 @@ public class GLWpfControl : FrameworkElement
     }
 
     /// <summary>
-    /// Without continuous rendering a frame is drawn whenever WPF renders the element.
+    /// Without continuous rendering a frame is drawn whenever WPF renders the element. A transparent
+    /// fill stands where the real control shows its image, so the element takes the mouse as that does.
     /// </summary>
     protected override void OnRender(DrawingContext drawingContext)
     {
         base.OnRender(drawingContext);
+        drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
         if (_settings is { RenderContinuously: false }) RaiseRender(TimeSpan.Zero);
     }
 
