@@ -277,10 +277,10 @@ public partial class MainWindow : Window
  viewModel.Multitrack.ClearAutomation(track,Equals(element.Tag,"Pan"));
  }
  /// <summary>
- /// Press time and pixel of a waveform gesture; null while no button is down. Dragging turns true
- /// once the pointer has left the press by the drag threshold, and the gesture is then a selection.
+ /// Press time, pixel and channel of a waveform gesture; null while no button is down. Dragging turns
+ /// true once the pointer has left the press by the drag threshold, and the gesture is then a selection.
  /// </summary>
- private (double Seconds,double X)? _waveformPress;
+ private (double Seconds,double X,AudioChannelTarget Channel)? _waveformPress;
  private bool _waveformDragging;
  /// <summary>
  /// Mirrors GpuWaveformControl: the visible span is the duration over the zoom, and the view start
@@ -297,18 +297,22 @@ public partial class MainWindow : Window
  private void WaveformOverlay_MouseLeftButtonDown(object sender,MouseButtonEventArgs e)
  {
   if(WaveformView() is not{}view)return;
-  var x=e.GetPosition(WaveformOverlay).X;_waveformPress=(WaveformTimeAt(x,view),x);_waveformDragging=false;
+  // The top quarter of the waveform area (below the 28 px ruler) picks the left channel, the bottom
+  // quarter the right one, and the middle both, as the left channel is drawn above the centre.
+  var position=e.GetPosition(WaveformOverlay);var fraction=(position.Y-28)/Math.Max(1,WaveformOverlay.ActualHeight-32);
+  _waveformPress=(WaveformTimeAt(position.X,view),position.X,fraction<.25?AudioChannelTarget.Left:fraction>.75?AudioChannelTarget.Right:AudioChannelTarget.Stereo);_waveformDragging=false;
   WaveformOverlay.Focus();WaveformOverlay.CaptureMouse();e.Handled=true;
  }
  /// <summary>
  /// Dragging marks the range between press and pointer, earlier end first, because the view
- /// model does not order them.
+ /// model does not order them, on the channel picked at the press.
  /// </summary>
  private void WaveformOverlay_MouseMove(object sender,MouseEventArgs e)
  {
   if(_waveformPress is not{}press||DataContext is not MainWindowViewModel viewModel||WaveformView() is not{}view)return;
   var x=e.GetPosition(WaveformOverlay).X;_waveformDragging|=Math.Abs(x-press.X)>=SystemParameters.MinimumHorizontalDragDistance;if(!_waveformDragging)return;
   var time=WaveformTimeAt(x,view);
+  viewModel.WaveformSelectionChannel=press.Channel;
   viewModel.WaveformSelectionStartSeconds=Math.Min(press.Seconds,time);viewModel.WaveformSelectionEndSeconds=Math.Max(press.Seconds,time);
  }
  /// <summary>
