@@ -292,14 +292,19 @@ public partial class MainWindow : Window
   var duration=data.Duration.TotalSeconds;var visible=duration/Math.Clamp(viewModel.WaveformZoom,1,256);
   return(Math.Clamp(viewModel.WaveformViewStartSeconds,0,Math.Max(0,duration-visible)),visible,duration);
  }
+ /// <summary>
+ /// The GPU view draws the waves from 28 px down to 4 px above its bottom edge, below its 24 px ruler.
+ /// </summary>
+ private const double WaveformAreaTop=28;
+ private double WaveformAreaHeight=>Math.Max(0,WaveformOverlay.ActualHeight-WaveformAreaTop-4);
  private double WaveformTimeAt(double x,(double Start,double Visible,double Duration)view)=>
   Math.Clamp(view.Start+x/Math.Max(1,WaveformOverlay.ActualWidth)*view.Visible,0,view.Duration);
  private void WaveformOverlay_MouseLeftButtonDown(object sender,MouseButtonEventArgs e)
  {
   if(WaveformView() is not{}view)return;
-  // The top quarter of the waveform area (below the 28 px ruler) picks the left channel, the bottom
-  // quarter the right one, and the middle both, as the left channel is drawn above the centre.
-  var position=e.GetPosition(WaveformOverlay);var fraction=(position.Y-28)/Math.Max(1,WaveformOverlay.ActualHeight-32);
+  // The top quarter of the waveform area picks the left channel, the bottom quarter the right one,
+  // and the middle both, as the left channel is drawn above the centre.
+  var position=e.GetPosition(WaveformOverlay);var fraction=(position.Y-WaveformAreaTop)/WaveformAreaHeight;
   _waveformPress=(WaveformTimeAt(position.X,view),position.X,fraction<.25?AudioChannelTarget.Left:fraction>.75?AudioChannelTarget.Right:AudioChannelTarget.Stereo);_waveformDragging=false;
   WaveformOverlay.Focus();WaveformOverlay.CaptureMouse();e.Handled=true;
  }
@@ -340,17 +345,17 @@ public partial class MainWindow : Window
  private void WaveformOverlay_LostMouseCapture(object sender,MouseEventArgs e)=>_waveformPress=null;
  private void WaveformOverlay_SizeChanged(object sender,SizeChangedEventArgs e)=>UpdateWaveformSelection();
  /// <summary>
- /// Places the selection highlight over the waveform area below the 28 px ruler: the upper half for
+ /// Places the selection highlight over the waveform area: the upper half for
  /// the left channel, the lower half for the right one, both for stereo.
  /// </summary>
  private void UpdateWaveformSelection()
  {
   if(DataContext is not MainWindowViewModel viewModel||!viewModel.HasSelection||WaveformView() is not{}view){WaveformSelection.Visibility=Visibility.Collapsed;return;}
-  var width=WaveformOverlay.ActualWidth;var area=Math.Max(0,WaveformOverlay.ActualHeight-32);
+  var width=WaveformOverlay.ActualWidth;var area=WaveformAreaHeight;
   var left=Math.Clamp((viewModel.WaveformSelectionStartSeconds-view.Start)/view.Visible*width,0,width);
   var right=Math.Clamp((viewModel.WaveformSelectionEndSeconds-view.Start)/view.Visible*width,0,width);
   var half=viewModel.WaveformSelectionChannel!=AudioChannelTarget.Stereo;
-  WaveformSelection.Margin=new Thickness(left,viewModel.WaveformSelectionChannel==AudioChannelTarget.Right?28+area/2:28,0,0);
+  WaveformSelection.Margin=new Thickness(left,viewModel.WaveformSelectionChannel==AudioChannelTarget.Right?WaveformAreaTop+area/2:WaveformAreaTop,0,0);
   WaveformSelection.Width=right-left;WaveformSelection.Height=half?area/2:area;
   WaveformSelection.Visibility=right>left?Visibility.Visible:Visibility.Collapsed;
  }
@@ -378,8 +383,9 @@ public partial class MainWindow : Window
  {
   var rowHeight=Math.Max(24,scene.TrackHeightPixels);
   var row=(int)Math.Floor((point.Y-TimelineRulerHeight+scene.VerticalScrollOffsetPixels)/rowHeight);
-  return(scene.ViewStartSeconds+point.X/Math.Max(1,TimelineOverlay.ActualWidth)*scene.VisibleDurationSeconds,row,TimelineRulerHeight+row*rowHeight-scene.VerticalScrollOffsetPixels,rowHeight);
+  return(scene.ViewStartSeconds+point.X/Math.Max(1,TimelineOverlay.ActualWidth)*scene.VisibleDurationSeconds,row,RowTop(scene,row,rowHeight),rowHeight);
  }
+ private static double RowTop(MultitrackRenderScene scene,int row,double rowHeight)=>TimelineRulerHeight+row*rowHeight-scene.VerticalScrollOffsetPixels;
  private double TimelineX(MultitrackRenderScene scene,double seconds)=>(seconds-scene.ViewStartSeconds)/Math.Max(.001,scene.VisibleDurationSeconds)*TimelineOverlay.ActualWidth;
  /// <summary>
  /// A mix line shows the track level plus its automation, placed by TrackMixLines as the GPU view
@@ -431,7 +437,7 @@ public partial class MainWindow : Window
   var multitrack=viewModel.Multitrack;var point=e.GetPosition(TimelineOverlay);var(seconds,row,_,rowHeight)=TimelineAt(multitrack.RenderScene,point);
   if(_mixLineTrack is{}track)
   {
-   var trackTop=TimelineRulerHeight+multitrack.Tracks.IndexOf(track)*rowHeight-multitrack.RenderScene.VerticalScrollOffsetPixels;
+   var trackTop=RowTop(multitrack.RenderScene,multitrack.Tracks.IndexOf(track),rowHeight);
    _mixLinePoint=multitrack.SetAutomationPoint(track,_mixLinePan,_mixLinePoint,seconds,MixLineValue(track,_mixLinePan,(point.Y-trackTop)/rowHeight));
    return;
   }
@@ -502,7 +508,7 @@ public partial class MainWindow : Window
   var multitrack=viewModel.Multitrack;var scene=multitrack.RenderScene;var width=TimelineOverlay.ActualWidth;var rowHeight=Math.Max(24,scene.TrackHeightPixels);
   for(var row=0;row<multitrack.Tracks.Count;row++)
   {
-   var track=multitrack.Tracks[row];var rowTop=TimelineRulerHeight+row*rowHeight-scene.VerticalScrollOffsetPixels;
+   var track=multitrack.Tracks[row];var rowTop=RowTop(scene,row,rowHeight);
    if(rowTop+rowHeight<=TimelineRulerHeight||rowTop>=TimelineOverlay.ActualHeight)continue;
    foreach(var pan in new[]{false,true})
    {
