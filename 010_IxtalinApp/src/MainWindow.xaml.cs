@@ -318,7 +318,11 @@ public partial class MainWindow : Window
   var x=e.GetPosition(WaveformOverlay).X;_waveformDragging|=Math.Abs(x-press.X)>=SystemParameters.MinimumHorizontalDragDistance;if(!_waveformDragging)return;
   var time=WaveformTimeAt(x,view);
   viewModel.WaveformSelectionChannel=press.Channel;
-  viewModel.WaveformSelectionStartSeconds=Math.Min(press.Seconds,time);viewModel.WaveformSelectionEndSeconds=Math.Max(press.Seconds,time);
+  double start=Math.Min(press.Seconds,time),end=Math.Max(press.Seconds,time);
+  // A start moving right sets the end first, so the selection never passes through a reversed
+  // one that would clear HasSelection and with it the loop and the gain slider.
+  if(start>viewModel.WaveformSelectionStartSeconds){viewModel.WaveformSelectionEndSeconds=end;viewModel.WaveformSelectionStartSeconds=start;}
+  else{viewModel.WaveformSelectionStartSeconds=start;viewModel.WaveformSelectionEndSeconds=end;}
  }
  /// <summary>
  /// A release without a drag is a click, which seeks to the pressed time.

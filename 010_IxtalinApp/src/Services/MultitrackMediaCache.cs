@@ -7,6 +7,7 @@
  */
 using Ixtalin.Core.Diagnostics;
 using Ixtalin.Core.Interfaces;
+using Ixtalin.Integrations.FFmpeg;
 using NAudio.Wave;
 using System.IO;
 using System.Security.Cryptography;
@@ -66,9 +67,9 @@ public sealed class MultitrackMediaCache : IMultitrackMediaCache
             return sourceFile;
 
         var info = new FileInfo(sourceFile);
-        // The "float-v2" prefix is part of the hashed key. Only the first 24 hex characters of the
+        // The "float-v3" prefix is part of the hashed key. Only the first 24 hex characters of the
         // SHA-256, which is 96 bits, name the cache file.
-        var fingerprint = $"float-v2|{Path.GetFullPath(sourceFile)}|{info.Length}|{info.LastWriteTimeUtc.Ticks}";
+        var fingerprint = $"float-v3|{Path.GetFullPath(sourceFile)}|{info.Length}|{info.LastWriteTimeUtc.Ticks}";
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint)))
             .ToLowerInvariant()[..24];
         var cacheRoot = Path.Combine(Environment.GetFolderPath(
@@ -88,6 +89,10 @@ public sealed class MultitrackMediaCache : IMultitrackMediaCache
             // from an empty target.
             if (File.Exists(temp)) File.Delete(temp);
 
+            // FFmpeg's -ac 2 would put a mono source on each side at -3 dB; the renderer's pan
+            // filter copies it to both sides at its own level instead.
+            var mono = tools.HasFfprobe && (await new FfprobeAudioFileProbe(_toolLocator, _processRunner)
+                .ProbeAsync(sourceFile, cancellationToken).ConfigureAwait(false)).Channels == 1;
             // Audio decodieren, auf Stereo/48 kHz normalisieren und als lineare
             // 32-Bit-Float-PCM schreiben.
             var args = new[]
@@ -96,7 +101,7 @@ public sealed class MultitrackMediaCache : IMultitrackMediaCache
                 "-i", sourceFile,
                 "-map", "0:a:0",
                 "-vn",
-                "-af", "aresample=48000:async=1:first_pts=0",
+                "-af", "aresample=48000:async=1:first_pts=0" + (mono ? "," + OfflineEditorRenderer.MonoToStereo : ""),
                 "-ar", "48000", "-ac", "2",
                 "-c:a", "pcm_f32le",
                 temp

@@ -16,7 +16,13 @@ namespace Ixtalin.App.Services;
 
 public static class OfflineEditorRenderer
 {
-    public static async Task RenderAsync(string source, string destination, string ffmpeg,
+    /// <summary>
+    /// FFmpeg's own upmix (-ac 2) puts a mono source on each side at -3 dB; this filter copies it
+    /// to both sides at its own level, as playback and the waveform show it.
+    /// </summary>
+    public const string MonoToStereo = "pan=stereo|c0=c0|c1=c0";
+
+    public static async Task RenderAsync(string source, int sourceChannels, string destination, string ffmpeg,
         IExternalProcessRunner runner, IReadOnlyList<AudioEditOperation> edits,
         IReadOnlyList<AmplitudeOperation> amplitudes, IReadOnlyList<EqualizerOperation> equalizers,
         CancellationToken token)
@@ -25,7 +31,7 @@ public static class OfflineEditorRenderer
         // include a directory part.
         var decoded = Path.Combine(Path.GetDirectoryName(destination)!, "editor_decoded.f32");
         var decode = await runner.RunAsync(ffmpeg, new[] { "-y", "-v", "error", "-nostdin", "-i", source,
-            "-vn", "-ac", "2", "-ar", "48000", "-c:a", "pcm_f32le", "-f", "f32le", decoded }, null, null, token);
+            "-vn", "-af", sourceChannels == 1 ? MonoToStereo : "anull", "-ac", "2", "-ar", "48000", "-c:a", "pcm_f32le", "-f", "f32le", decoded }, null, null, token);
         // A decode failure throws before the try, carrying FFmpeg's error output.
         if (!decode.Success) throw new IOException("Audio konnte nicht decodiert werden: " + decode.StandardError);
         try

@@ -336,6 +336,11 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     private bool _selectionPlaybackActive;
     /// <summary>
+    /// Runs from PlaySelection's start, and from each loop jump, so the region end is judged by
+    /// what has been heard rather than by the reader, which runs ahead by the queued buffers.
+    /// </summary>
+    private readonly Stopwatch _selectionPlaybackClock = new();
+    /// <summary>
     /// Cut and paste operations in the order they are applied. RefreshProcessingState replaces the
     /// edit processor's list with this one as a whole.
     /// </summary>
@@ -1291,8 +1296,8 @@ public sealed class MainWindowViewModel : ObservableObject
             CurrentFile = info;
             try
             {
-                // Playback uses a file prepared by the media cache. CurrentFile, taken from the
-                // probe, is what clipboard reads, rendering and history use.
+                // Playback and clipboard reads use a file prepared by the media cache. CurrentFile,
+                // taken from the probe, is what rendering and history use.
                 var playbackFile = await _editorMediaCache.PreparePlaybackFileAsync(file, _analysisCancellation.Token);
                 _playback.Load(playbackFile);
                 _playback.Volume = (float)(Volume / 100.0);
@@ -1774,8 +1779,8 @@ public sealed class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reads from the loaded file's path with the selection bounds and channel; no edit list is
-    /// passed. Errors become a status message and a null result.
+    /// Reads from the file loaded in the player (the media cache's prepared file) with the
+    /// selection bounds and channel; no edit list is passed. Errors become a status message and a null result.
     /// </summary>
     private async Task<AudioClipboardClip?> ReadSelectionIntoClipboardAsync()
     {
@@ -1783,7 +1788,7 @@ public sealed class MainWindowViewModel : ObservableObject
             return null;
         try
         {
-            return await _audioSelectionReader.ReadAsync(CurrentFile.FilePath,
+            return await _audioSelectionReader.ReadAsync(_playback.LoadedFile ?? CurrentFile.FilePath,
                 TimeSpan.FromSeconds(WaveformSelectionStartSeconds),
                 TimeSpan.FromSeconds(WaveformSelectionEndSeconds), WaveformSelectionChannel);
         }
@@ -2200,6 +2205,7 @@ public sealed class MainWindowViewModel : ObservableObject
         _selectionPlaybackActive = true;
         _playback.Seek(TimeSpan.FromSeconds(WaveformSelectionStartSeconds));
         _playback.Play();
+        _selectionPlaybackClock.Restart();
         StatusText = LoopSelectionEnabled
             ? "Region wird als Loop wiedergegeben."
             : "Wiedergabe ab Regionsanfang.";
@@ -2295,17 +2301,21 @@ public sealed class MainWindowViewModel : ObservableObject
             return;
         }
         // The region end is detected 20 ms early, slightly more than one 16 ms tick, so it is not
-        // missed between ticks. Looping jumps back to the start; otherwise playback pauses exactly
-        // at the end and selection playback ends.
+        // missed between ticks. Looping jumps back to the start when the reader reaches the end,
+        // and the queued tail still plays; otherwise playback pauses at the end once the region's
+        // length has been heard, and selection playback ends.
         if (_playback.IsLoaded
             && _selectionPlaybackActive
             && HasSelection
             && _playback.IsPlaying
-            && _playback.Position.TotalSeconds >= WaveformSelectionEndSeconds - 0.02)
+            && (LoopSelectionEnabled
+                ? _playback.Position.TotalSeconds
+                : WaveformSelectionStartSeconds + _selectionPlaybackClock.Elapsed.TotalSeconds) >= WaveformSelectionEndSeconds - 0.02)
         {
             if (LoopSelectionEnabled)
             {
                 _playback.Seek(TimeSpan.FromSeconds(WaveformSelectionStartSeconds));
+                _selectionPlaybackClock.Restart();
             }
             else
             {
@@ -2911,7 +2921,7 @@ public sealed class MainWindowViewModel : ObservableObject
             ? Array.Empty<EqualizerOperation>()
             : _equalizerOperations.ToArray();
         var destination = Path.Combine(dir, "Editor_input.wav");
-        await OfflineEditorRenderer.RenderAsync(source, destination, Ffmpeg,
+        await OfflineEditorRenderer.RenderAsync(source, CurrentFile.Channels, destination, Ffmpeg,
             new ExternalProcessRunner(), edits, amplitude, equalizer, token);
         return destination;
     }

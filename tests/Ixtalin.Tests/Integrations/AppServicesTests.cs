@@ -41,7 +41,7 @@ public class AppServicesTests
         string wave = TestAudio.WriteWave(Path.Combine(dir, "source.wav"), 3, TestAudio.Sine(440, 0.25));
         string mp3 = await Ffmpeg.Encode(wave, Path.Combine(dir, "source.mp3"));
         string destination = Path.Combine(dir, "Editor_input.wav");
-        await OfflineEditorRenderer.RenderAsync(mp3, destination, Ffmpeg.Tools.Locate().FfmpegPath, new ExternalProcessRunner(),
+        await OfflineEditorRenderer.RenderAsync(mp3, 2, destination, Ffmpeg.Tools.Locate().FfmpegPath, new ExternalProcessRunner(),
             [AudioEditOperation.Mute(TimeSpan.FromSeconds(2.5), TimeSpan.FromSeconds(3), AudioChannelTarget.Stereo)],
             [AmplitudeOperation.Gain(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), 6)],
             Array.Empty<EqualizerOperation>(), default);
@@ -54,6 +54,25 @@ public class AppServicesTests
         Assert.InRange(Peak(2.1, 2.4), 0.22, 0.28);
         Assert.Equal(0, Peak(2.55, 2.95));
         Assert.Equal(["Editor_input.wav", "source.mp3", "source.wav"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public async Task MonoSource_ReachesBothSidesAtItsOwnLevel_InRenderAndCache()
+    {
+        string dir = TestAudio.NewDirectory();
+        string wave = TestAudio.WriteWave(Path.Combine(dir, "mono.wav"), 1, TestAudio.Sine(440, 0.5), channels: 1);
+        string flac = await Ffmpeg.Encode(wave, Path.Combine(dir, "mono.flac"));
+        string rendered = Path.Combine(dir, "Editor_input.wav");
+        await OfflineEditorRenderer.RenderAsync(wave, (await Ffmpeg.Probe().ProbeAsync(wave)).Channels, rendered,
+            Ffmpeg.Tools.Locate().FfmpegPath, new ExternalProcessRunner(), [], [], [], default);
+        string cached = await new MultitrackMediaCache(Ffmpeg.Tools, new ExternalProcessRunner()).PreparePlaybackFileAsync(flac);
+        foreach (string file in new[] { rendered, cached })
+        {
+            float[] samples = TestAudio.ReadAll(file, out var format);
+            Assert.Equal(2, format.Channels);
+            Assert.InRange(samples.Where((_, i) => i % 2 == 0).Max(), 0.49f, 0.51f);
+            Assert.InRange(samples.Where((_, i) => i % 2 == 1).Max(), 0.49f, 0.51f);
+        }
     }
 
     [Fact]
