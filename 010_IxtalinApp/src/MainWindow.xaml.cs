@@ -50,7 +50,10 @@ public partial class MainWindow : Window
   InitializeComponent();DataContext=viewModel;RestoreWindowPlacement(settings.MainWindowPlacement);var lastVisibleState=WindowState;
   // The overlays redraw what depends on the view: the waveform selection and the timeline marks.
   viewModel.PropertyChanged+=(_,args)=>{if(args.PropertyName is nameof(MainWindowViewModel.WaveformSelectionStartSeconds) or nameof(MainWindowViewModel.WaveformSelectionEndSeconds) or nameof(MainWindowViewModel.WaveformSelectionChannel) or nameof(MainWindowViewModel.WaveformZoom) or nameof(MainWindowViewModel.WaveformViewStartSeconds) or nameof(MainWindowViewModel.WaveformData))UpdateWaveformSelection();};
-  viewModel.Multitrack.PropertyChanged+=(_,args)=>{if(args.PropertyName==nameof(MultitrackEditorViewModel.RenderScene))RedrawTimelineMarks();};
+  // The header ScrollViewer also follows an offset the view model sets itself (0 after opening an
+  // arrangement), so headers and timeline rows stay aligned.
+  viewModel.Multitrack.PropertyChanged+=(_,args)=>{if(args.PropertyName==nameof(MultitrackEditorViewModel.RenderScene))RedrawTimelineMarks();
+   else if(args.PropertyName==nameof(MultitrackEditorViewModel.VerticalScrollOffset)&&TrackHeaderScroll.VerticalOffset!=viewModel.Multitrack.VerticalScrollOffset)TrackHeaderScroll.ScrollToVerticalOffset(viewModel.Multitrack.VerticalScrollOffset);};
   StateChanged+=(_,_)=>{if(WindowState!=WindowState.Minimized)lastVisibleState=WindowState;};
   var closeApproved=false;var checkingClose=false;
   // The first pass always cancels the close and waits for confirmation, and checkingClose ignores

@@ -54,6 +54,10 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     /// selection changes, a clip is added or a snapshot is restored.
     /// </summary>
     private bool _stretchUndoArmed;
+    /// <summary>
+    /// The same for a run of writes to one of the fade properties; holds that property's name.
+    /// </summary>
+    private string? _fadeUndoArmed;
     private double _verticalScrollOffset;
     /// <summary>
     /// Maps a group id to an index in the order of first request. Nothing clears it, so a group
@@ -165,11 +169,24 @@ public sealed class MultitrackEditorViewModel : ObservableObject
             // The first write after arming records the state before the stretch. Later writes in
             // the same run add no entry. The percent becomes a ratio here, so 150 becomes 1.5,
             // which SetSelectedStretch then clamps.
-            if (!_stretchUndoArmed) { PushUndo(); _stretchUndoArmed = true; }
+            if (!_stretchUndoArmed) { PushUndo(); _stretchUndoArmed = true; _fadeUndoArmed = null; }
             SetSelectedStretch(value / 100, false);
         }
     }
     public string StretchText => $"{SelectedStretchPercent:0.0}%";
+    /// <summary>
+    /// The first selected clip's fade lengths, or 0 without a selection. A write sets every
+    /// selected clip, each clamped to its own length, like SelectedStretchPercent.
+    /// </summary>
+    public double SelectedFadeInSeconds { get => SelectedClips.Count is > 0 ? SelectedClips[0].FadeInSeconds : 0; set => SetSelectedFade(value, nameof(SelectedFadeInSeconds)); }
+    public double SelectedFadeOutSeconds { get => SelectedClips.Count is > 0 ? SelectedClips[0].FadeOutSeconds : 0; set => SetSelectedFade(value, nameof(SelectedFadeOutSeconds)); }
+    private void SetSelectedFade(double seconds, string property)
+    {
+        var selected = SelectedClips; if (selected.Count is 0) return;
+        if (_fadeUndoArmed != property) { PushUndo(); _fadeUndoArmed = property; _stretchUndoArmed = false; }
+        foreach (var clip in selected) if (property == nameof(SelectedFadeInSeconds)) clip.FadeInSeconds = seconds; else clip.FadeOutSeconds = seconds;
+        OnPropertyChanged(property); RaiseSessionAudioChanged();
+    }
     /// <summary>
     /// The latest clip end, or 0 when there are no clips.
     /// </summary>
@@ -242,7 +259,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
         var model = new AudioClip { SourceFile = pool.FilePath, PlaybackFile = string.IsNullOrWhiteSpace(pool.PlaybackFilePath) ? pool.FilePath : pool.PlaybackFilePath, Name = Path.GetFileNameWithoutExtension(pool.Name), TimelinePosition = TimeSpan.FromSeconds(Snap(startSeconds)), SourceOffset = TimeSpan.Zero, SourceDuration = pool.Duration, StretchRatio = 1 };
         // The clip goes into both the view model list and the model list, like every other edit.
         // The new clip becomes the only selection.
-        var clip = CreateClip(model, pool); clip.IsSelected = true; Tracks[trackIndex].Clips.Add(clip); Tracks[trackIndex].Model.Clips.Add(model); _stretchUndoArmed = false;
+        var clip = CreateClip(model, pool); clip.IsSelected = true; Tracks[trackIndex].Clips.Add(clip); Tracks[trackIndex].Model.Clips.Add(model); _stretchUndoArmed = false; _fadeUndoArmed = null;
         NotifySelectionChanged(); RefreshScene(); StatusText = pool.Name + " auf " + Tracks[trackIndex].Name + " eingefügt."; RaiseSessionAudioChanged();
     }
 
@@ -311,7 +328,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
                 member.IsSelected = true;
         else
             clip.IsSelected = toggle ? !clip.IsSelected : true;
-        _stretchUndoArmed = false; NotifySelectionChanged(); RefreshScene();
+        _stretchUndoArmed = false; _fadeUndoArmed = null; NotifySelectionChanged(); RefreshScene();
     }
     /// <summary>
     /// Callers that rebuild the scene themselves pass false to avoid a second rebuild.
@@ -319,7 +336,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     public void ClearSelection(bool refresh = true)
     {
         foreach (var clip in Tracks.SelectMany(t => t.Clips)) clip.IsSelected = false;
-        _stretchUndoArmed = false; NotifySelectionChanged(); if (refresh) RefreshScene();
+        _stretchUndoArmed = false; _fadeUndoArmed = null; NotifySelectionChanged(); if (refresh) RefreshScene();
     }
     /// <summary>
     /// Taken at the start of a drag. PreviewMoveSelection adds each delta to these original starts
@@ -390,7 +407,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
         // Starts are stored relative to the earliest selected clip, so clips at 4 s and 6.5 s
         // become 0 and 2.5.
         foreach (var (track, index) in Tracks.Select((value, index) => (value, index))) foreach (var clip in track.Clips.Where(c => c.IsSelected)) _clipboard.Add(new(index, clip.StartSeconds - earliest, CloneModel(clip.Model)));
-        PasteCommand.RaiseCanExecuteChanged(); StatusText = $"{_clipboard.Count} Clip(s) kopiert.";
+        PasteCommand.RaiseCanExecuteChanged(); OnPropertyChanged(nameof(CanPaste)); StatusText = $"{_clipboard.Count} Clip(s) kopiert.";
     }
     /// <summary>
     /// DeleteSelected records the undo entry. The clipboard filled by CopySelected stays for
@@ -464,14 +481,14 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     private void GroupSelected()
     {
         // A single new id replaces any groups the selected clips belonged to before.
-        var selected = SelectedClips; if (selected.Count < 2) return; PushUndo(); var id = Guid.NewGuid(); foreach (var clip in selected) clip.GroupId = id; StatusText = $"{selected.Count} Clips gruppiert.";
+        var selected = SelectedClips; if (selected.Count < 2) return; PushUndo(); var id = Guid.NewGuid(); foreach (var clip in selected) clip.GroupId = id; RefreshCommands(); StatusText = $"{selected.Count} Clips gruppiert.";
     }
     private void UngroupSelected()
     {
         var targets = SelectedClips.Where(c => c.GroupId is not null).ToArray(); if (targets.Length is 0) return;
         // Dissolves every group touched by the selection, including members that are not selected,
         // on any track.
-        PushUndo(); var groups = targets.Select(c => c.GroupId).Where(g => g is not null).ToHashSet(); foreach (var clip in Tracks.SelectMany(t => t.Clips).Where(c => c.GroupId is not null && groups.Contains(c.GroupId))) clip.GroupId = null; StatusText = "Gruppe aufgehoben.";
+        PushUndo(); var groups = targets.Select(c => c.GroupId).Where(g => g is not null).ToHashSet(); foreach (var clip in Tracks.SelectMany(t => t.Clips).Where(c => c.GroupId is not null && groups.Contains(c.GroupId))) clip.GroupId = null; RefreshCommands(); StatusText = "Gruppe aufgehoben.";
     }
     private void DuplicateSelected()
     {
@@ -663,7 +680,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
         // View fields are written directly, skipping the setters' clamps, and the change
         // notifications are raised by hand below. RefreshScene then pulls the view start back into
         // range.
-        _zoom = snapshot.Zoom; _viewStartSeconds = snapshot.ViewStartSeconds; _playheadSeconds = snapshot.PlayheadSeconds; _stretchUndoArmed = false; SnapEnabled = snapshot.SnapEnabled;
+        _zoom = snapshot.Zoom; _viewStartSeconds = snapshot.ViewStartSeconds; _playheadSeconds = snapshot.PlayheadSeconds; _stretchUndoArmed = false; _fadeUndoArmed = null; SnapEnabled = snapshot.SnapEnabled;
         OnPropertyChanged(nameof(Zoom)); OnPropertyChanged(nameof(ZoomText)); OnPropertyChanged(nameof(ViewStartSeconds));
         OnPropertyChanged(nameof(PlayheadSeconds));
         OnPropertyChanged(nameof(PlayheadText));
@@ -673,7 +690,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     {
         // Raises every selection-dependent property and the command states, then tells listeners
         // through SelectionChanged.
-        OnPropertyChanged(nameof(SelectedClips)); OnPropertyChanged(nameof(HasSelection)); OnPropertyChanged(nameof(SelectionCount)); OnPropertyChanged(nameof(SelectionText)); OnPropertyChanged(nameof(SelectedStretchPercent)); OnPropertyChanged(nameof(StretchText)); RefreshCommands(); SelectionChanged?.Invoke(this, EventArgs.Empty);
+        OnPropertyChanged(nameof(SelectedClips)); OnPropertyChanged(nameof(HasSelection)); OnPropertyChanged(nameof(SelectionCount)); OnPropertyChanged(nameof(SelectionText)); OnPropertyChanged(nameof(SelectedStretchPercent)); OnPropertyChanged(nameof(StretchText)); OnPropertyChanged(nameof(SelectedFadeInSeconds)); OnPropertyChanged(nameof(SelectedFadeOutSeconds)); RefreshCommands(); SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
     private void RefreshCommands()
     {
@@ -778,8 +795,9 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     {
         var snapshot = await CaptureArrangementAsync(captureEffect, token);
         // Source paths from the pool and the clips, made distinct with the same comparer as the
-        // dictionary, so Add below never meets a duplicate key.
-        var referenced = snapshot.Media.Select(media => media.FilePath).Concat(snapshot.Tracks.SelectMany(track => track.Clips).Select(clip => clip.Model.SourceFile)).Distinct(StringComparer.OrdinalIgnoreCase);
+        // dictionary, so Add below never meets a duplicate key. A pool item whose import failed
+        // has no waveform and is left out, so the saved file opens again.
+        var referenced = snapshot.Media.Where(media => media.Waveform is not null).Select(media => media.FilePath).Concat(snapshot.Tracks.SelectMany(track => track.Clips).Select(clip => clip.Model.SourceFile)).Distinct(StringComparer.OrdinalIgnoreCase);
         var stored = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Each file is stored once, in sequence, and the stored path is remembered for rewriting
         // the clips.
