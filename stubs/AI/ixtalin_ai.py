@@ -195,7 +195,8 @@ def mix(req, o):
         # Gain in dB plus volume automation; pan plus pan automation, each side at most 1 as in playback.
         gain = 'pow(10,(%g+%s)/20)' % (c.get('gain', 0), curve(c.get('volumeAutomation'), c['start']))
         pan = 'max(-1,min(1,%g+%s))' % (c.get('pan', 0), curve(c.get('panAutomation'), c['start']))
-        chains.append("[%d:a]%s,aeval='val(0)*%s*min(1,1-%s)|val(1)*%s*min(1,1+%s)',adelay=%dS:all=1[c%d]" % (
+        # c=same keeps the stereo layout, without which the preset's tone filters below skip both channels.
+        chains.append("[%d:a]%s,aeval='val(0)*%s*min(1,1-%s)|val(1)*%s*min(1,1+%s)':c=same,adelay=%dS:all=1[c%d]" % (
             i, ','.join([STEREO] + steps + fades), gain, pan, gain, pan, round(c['start'] * RATE), i))
     tone = ',' + TONES.get(o.get('preset'), 'anull') + ',alimiter=limit=0.98:level=0' if o.get('auto') else ''
     graph = ';'.join(chains) + ';%samix=inputs=%d:normalize=0:duration=longest,apad=whole_dur=%g,atrim=end=%g%s' % (

@@ -1,20 +1,24 @@
 /*
  * Stand-in for the native VST3 host's editor window controller. A plug-in's own editor view is
  * native code that is not rebuilt here, so no window is shown: OpenEditorAsync marks the editor
- * open for a loaded plug-in, and it stays open until CloseEditor or Dispose.
+ * open for a loaded plug-in, and, as when a user closes an editor, it reports closed by itself
+ * after EditorLifetime, or earlier at CloseEditor or Dispose.
  */
 namespace OwnVST3Host.NativeWindow;
 
 public sealed class VstEditorController(ThreadedVst3Wrapper plugin) : IDisposable
 {
-    public bool IsOpen { get; private set; }
+    private static readonly TimeSpan EditorLifetime = TimeSpan.FromSeconds(2);
+    private DateTime _closesAtUtc = DateTime.MinValue;
+
+    public bool IsOpen => DateTime.UtcNow < _closesAtUtc;
 
     public async Task OpenEditorAsync(string title)
     {
-        IsOpen = await plugin.GetIsEffectAsync();
+        if (await plugin.GetIsEffectAsync()) _closesAtUtc = DateTime.UtcNow + EditorLifetime;
     }
 
-    public void CloseEditor() => IsOpen = false;
+    public void CloseEditor() => _closesAtUtc = DateTime.MinValue;
 
     public void Dispose() => CloseEditor();
 }
