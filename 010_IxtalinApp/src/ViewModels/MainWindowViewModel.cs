@@ -1780,7 +1780,8 @@ public sealed class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Reads from the file loaded in the player (the media cache's prepared file) with the
-    /// selection bounds and channel; no edit list is passed. Errors become a status message and a null result.
+    /// selection bounds and channel; no edit list is passed. Errors become a status message and a
+    /// null result.
     /// </summary>
     private async Task<AudioClipboardClip?> ReadSelectionIntoClipboardAsync()
     {

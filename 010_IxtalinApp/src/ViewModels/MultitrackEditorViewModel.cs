@@ -56,6 +56,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     private bool _stretchUndoArmed;
     /// <summary>
     /// The same for a run of writes to one of the fade properties; holds that property's name.
+    /// Arming the stretch or a fade disarms the others, so each run gets its own undo entry.
     /// </summary>
     private string? _fadeUndoArmed;
     private double _verticalScrollOffset;
