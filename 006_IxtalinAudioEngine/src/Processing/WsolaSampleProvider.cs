@@ -44,8 +44,9 @@ public sealed class WsolaSampleProvider : ISampleProvider
         // hop. For example, ratio 2 gives 256 source frames per 512 output frames, which doubles
         // the duration.
         _analysisHop = Hop / Math.Clamp(ratio, .25, 4);
-        // For example, 10 s at 44100 Hz with ratio 1.5 gives 661500 output frames.
-        _outputFrames = (long)Math.Round(sourceSeconds * source.WaveFormat.SampleRate * ratio);
+        // The same clamped ratio sets the length. For example, 10 s at 44100 Hz with ratio 1.5 gives
+        // 661500 output frames.
+        _outputFrames = (long)Math.Round(sourceSeconds * source.WaveFormat.SampleRate * Math.Clamp(ratio, .25, 4));
         _readBuffer = new float[4096 * _channels];
         _accumulation = new float[Window * _channels];
         _previous = new float[Window * _channels];

@@ -51,11 +51,15 @@ public sealed class MultitrackMediaCache : IMultitrackMediaCache
         var extension = Path.GetExtension(sourceFile);
         var isCompressed = CompressedExtensions.Contains(extension);
         // A WAV file counts as needing conversion only when its format tag is Extensible; other
-        // WAV encodings are returned as they are.
+        // WAV encodings, and a header the reader cannot parse, are returned as they are.
         if (extension.Equals(".wav", StringComparison.OrdinalIgnoreCase))
         {
-            using var reader = new WaveFileReader(sourceFile);
-            isCompressed = reader.WaveFormat.Encoding == WaveFormatEncoding.Extensible;
+            try
+            {
+                using var reader = new WaveFileReader(sourceFile);
+                isCompressed = reader.WaveFormat.Encoding == WaveFormatEncoding.Extensible;
+            }
+            catch { return sourceFile; }
         }
 
         if (!isCompressed) return sourceFile;

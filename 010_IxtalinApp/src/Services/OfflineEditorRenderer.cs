@@ -30,12 +30,12 @@ public static class OfflineEditorRenderer
         // The intermediate file lies in the destination's directory, so the destination must
         // include a directory part.
         var decoded = Path.Combine(Path.GetDirectoryName(destination)!, "editor_decoded.f32");
-        var decode = await runner.RunAsync(ffmpeg, new[] { "-y", "-v", "error", "-nostdin", "-i", source,
-            "-vn", "-af", sourceChannels == 1 ? MonoToStereo : "anull", "-ac", "2", "-ar", "48000", "-c:a", "pcm_f32le", "-f", "f32le", decoded }, null, null, token);
-        // A decode failure throws before the try, carrying FFmpeg's error output.
-        if (!decode.Success) throw new IOException("Audio konnte nicht decodiert werden: " + decode.StandardError);
         try
         {
+        var decode = await runner.RunAsync(ffmpeg, new[] { "-y", "-v", "error", "-nostdin", "-i", source,
+            "-vn", "-af", sourceChannels == 1 ? MonoToStereo : "anull", "-ac", "2", "-ar", "48000", "-c:a", "pcm_f32le", "-f", "f32le", decoded }, null, null, token);
+        // A decode failure throws with FFmpeg's error output; the finally removes what it wrote.
+        if (!decode.Success) throw new IOException("Audio konnte nicht decodiert werden: " + decode.StandardError);
             await Task.Run(() =>
             {
             var editor = new AudioEditProcessor(); editor.ReplaceOperations(edits);

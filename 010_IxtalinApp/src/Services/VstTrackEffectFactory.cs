@@ -142,13 +142,14 @@ internal sealed class VstTrackEffectFactory(IAppSettingsService settings) : Ixta
         }
 
         /// <summary>
-        /// Starts from the values saved in the setting and overwrites only those the plugin now
-        /// reports more than 0.00000001 away from the snapshot, or with no snapshot entry, so
-        /// untouched parameters keep their saved value.
+        /// Starts from the values saved in the setting (the last one for a repeated id, as the
+        /// restore does) and overwrites only those the plugin now reports more than 0.00000001 away
+        /// from the snapshot, or with no snapshot entry, so untouched parameters keep their saved
+        /// value.
         /// </summary>
         public async Task<VstEffectSetting> CaptureAsync()
         {
-            var current = (setting.Parameters ?? []).ToDictionary(item => item.Id, item => item.Value);
+            var current = (setting.Parameters ?? []).GroupBy(item => item.Id).ToDictionary(group => group.Key, group => group.Last().Value);
             foreach (var parameter in await plugin.GetAllParametersAsync())
             {
                 var id = Convert.ToInt64(parameter.Id);

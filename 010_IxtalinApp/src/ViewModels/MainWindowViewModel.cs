@@ -1300,7 +1300,7 @@ public sealed class MainWindowViewModel : ObservableObject
                 // taken from the probe, is what rendering and history use.
                 var playbackFile = await _editorMediaCache.PreparePlaybackFileAsync(file, _analysisCancellation.Token);
                 _playback.Load(playbackFile);
-                _playback.Volume = (float)(Volume / 100.0);
+                _playback.Volume = (float)Math.Clamp(Volume / 100.0, 0, 1);
                 _playback.OutputClipEnabled = OutputClipEnabled;
                 _playback.ResetPeakHold();
                 // Meters are read right after the peak hold is reset, so peaks from the previous
@@ -3243,13 +3243,15 @@ public sealed class MainWindowViewModel : ObservableObject
     /// <summary>
     /// Flips between the pre-render file and the rendered result. Showing the before side reloads
     /// the original and then restores the rendered edit snapshot, because loading clears all edits;
-    /// the after side is shown without edits. Each switch pushes the previous state to undo.
+    /// the after side is shown without edits. Each switch pushes the previous state to undo. A side
+    /// that fails to load is reported, and the comparison stays on the side it showed.
     /// </summary>
     private async Task CompareRenderAsync()
     {
         if (_renderComparison is not { } comparison) return;
+        try { await LoadGeneratedEditorResultAsync(!_showingBefore ? comparison.Before : comparison.After); }
+        catch (Exception ex) { PresentProductionError(ex, writeJobLog: false, usesPython: false); return; }
         _showingBefore = !_showingBefore;
-        await LoadGeneratedEditorResultAsync(_showingBefore ? comparison.Before : comparison.After);
         if (_showingBefore) RestoreEditState(comparison.Edits);
         OnPropertyChanged(nameof(RenderCompareLabel));
         RefreshProductionCommands();
@@ -3270,6 +3272,8 @@ public sealed class MainWindowViewModel : ObservableObject
     {
         if (!ProductionIdle) return null;
         string? output = null;
+        // Accept runs only when the job was neither cancelled nor failed.
+        var accepted = false;
         await RunProductionAsync(async (dir, progress, token) =>
         {
             if (!fromMultitrack)
@@ -3298,8 +3302,8 @@ public sealed class MainWindowViewModel : ObservableObject
                     null, dir, Ffmpeg, progress, token)).Files[0];
             }
             return new AudioJobResult(new[] { output! }, "Gesangsspur übernommen.", dir);
-        }, title: "Ixtalin verarbeitet Audio");
-        return output;
+        }, _ => { accepted = true; return Task.CompletedTask; }, title: "Ixtalin verarbeitet Audio");
+        return accepted ? output : null;
     }
 
     /// <summary>

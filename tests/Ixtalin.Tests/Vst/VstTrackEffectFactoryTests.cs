@@ -1,8 +1,8 @@
 /*
  * Checks VstTrackEffectFactory with the OwnVST3Host stand-in, whose plug-in is a gain (parameter 0,
  * 0.5 = unity): saved values are restored, live playback shares an open editor's plug-in and its
- * changes are captured, a module outside the active catalog is refused, and the multitrack engine
- * renders a track through the effect.
+ * changes are captured (also from a setting that repeats an id), a module outside the active
+ * catalog is refused, and the multitrack engine renders a track through the effect.
  */
 using Ixtalin.App.Services;
 using Ixtalin.AudioEngine.Playback;
@@ -55,6 +55,20 @@ public sealed class VstTrackEffectFactoryTests
         Assert.All(Process(fresh, 0.3f), sample => Assert.Equal(0.15f, sample, 5));
         var captured = await factory.CaptureAsync(_quarterGain);
         Assert.Equal([new VstParameterSetting(0, 1.0)], captured.Parameters);
+    }
+
+    [Fact]
+    public async Task Capture_SavedSettingWithRepeatedId_KeepsLastValueAndChanges()
+    {
+        var factory = new VstTrackEffectFactory(_settings);
+        var repeated = _quarterGain with { Parameters = [new VstParameterSetting(0, 0.1), new VstParameterSetting(0, 0.25)] };
+        using var editor = await factory.OpenLiveEditorAsync(repeated);
+        Assert.Equal(0.25, (await editor.Plugin.GetAllParametersAsync()).Single().CurrentValue);
+
+        using var live = factory.Create(repeated, 48_000, false);
+        editor.Plugin.SetParameter(0, 1.0);
+        Process(live, 0.3f);
+        Assert.Equal([new VstParameterSetting(0, 1.0)], (await factory.CaptureAsync(repeated)).Parameters);
     }
 
     [Fact]
