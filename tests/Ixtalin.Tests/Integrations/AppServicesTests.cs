@@ -1,5 +1,5 @@
 /*
- * Runs the App's FFmpeg services (linked from 010_IxtalinApp) with Debian's ffmpeg: export in all
+ * Runs the App's FFmpeg services (linked from Ixtalin.App) with Debian's ffmpeg: export in all
  * seven formats, offline rendering of edits, the multitrack media cache and the results cleanup.
  */
 using Ixtalin.App.Services;
