@@ -81,8 +81,8 @@ public sealed class AudioEditProcessor : IRealtimeSampleProcessor
     }
 
     /// <summary>
-    /// Mono buffers are always fully zeroed whatever the target; on wider buffers LeftOnly zeroes
-    /// channel 0 and RightOnly channel 1, leaving any further channels untouched.
+    /// Mono buffers are always fully zeroed whatever the target; on wider buffers Left zeroes
+    /// channel 0 and Right channel 1, leaving any further channels untouched.
     /// </summary>
     private static void ApplyMute(float[] samples, int sampleIndex, int channels, AudioChannelTarget target)
     {

@@ -129,7 +129,7 @@ public static class EqualizerMath
                 channelTarget == AudioChannelTarget.Stereo &&
                 operation.ChannelTarget != AudioChannelTarget.Stereo)
             {
-                // For example, a +6 dB left-only operation shows as +3 dB in the All view.
+                // For example, a +6 dB left-only operation shows as +3 dB in the Stereo view.
                 operationDb *= 0.5;
             }
 
@@ -187,7 +187,7 @@ public static class EqualizerMath
     }
 
     /// <summary>
-    /// All on either side matches anything; otherwise the two targets must be equal, so Left and
+    /// Stereo on either side matches anything; otherwise the two targets must be equal, so Left and
     /// Right never overlap.
     /// </summary>
     public static bool TargetsOverlap(

@@ -296,8 +296,8 @@ public sealed class EqualizerProcessor : IRealtimeSampleProcessor
             int channels)
         {
             // Mono audio is processed whatever the target. Otherwise Left maps to channel 0, while
-            // Right and any other non-All value map to channel 1. Channels above 1 are processed
-            // only for All.
+            // Right and any other non-Stereo value map to channel 1. Channels above 1 are processed
+            // only for Stereo.
             if (channels <= 1 || target == AudioChannelTarget.Stereo)
             {
                 return true;
