@@ -282,10 +282,10 @@ public sealed class EqualizerProcessor : IRealtimeSampleProcessor
             // The fade is half the range length, limited to between 0.1 ms and 4 ms. A 2 ms range
             // fades over 1 ms at each edge, so 0.5 ms after Start the mix is 0.5; long ranges fade
             // over 4 ms.
-            var resampleTrans = Math.Min(0.004, Math.Max(0.0001, length * 0.5));
+            var fadeSeconds = Math.Min(0.004, Math.Max(0.0001, length * 0.5));
 
-            var fadeIn = Math.Clamp((time - start) / resampleTrans, 0, 1);
-            var fadeOut = Math.Clamp((end - time) / resampleTrans, 0, 1);
+            var fadeIn = Math.Clamp((time - start) / fadeSeconds, 0, 1);
+            var fadeOut = Math.Clamp((end - time) / fadeSeconds, 0, 1);
 
             return Math.Min(fadeIn, fadeOut);
         }
