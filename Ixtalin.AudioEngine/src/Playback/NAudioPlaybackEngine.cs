@@ -45,7 +45,7 @@ public sealed class NAudioPlaybackEngine : IPlaybackEngine
     public TimeSpan Position => _reader?.CurrentTime ?? TimeSpan.Zero;
     public TimeSpan Duration => _reader?.TotalTime ?? TimeSpan.Zero;
     public bool IsLoaded => _reader is not null;
-    public bool IsPlaying => _output?.PlaybackState == NAudio.Wave.PlaybackState.Playing;
+    public bool IsPlaying => _output?.PlaybackState == PlaybackState.Playing;
     public bool OutputClipEnabled
     {
         get
