@@ -16,7 +16,7 @@ public sealed class TrackAutomationSampleProvider : ISampleProvider
     private readonly IReadOnlyList<AutomationPoint> _volume;
     private readonly double _pan;
     private readonly IReadOnlyList<AutomationPoint> _balance;
-    private long _samples;
+    private long _samplesRead;
     public TrackAutomationSampleProvider(ISampleProvider source, double sessionStart, double pan, IReadOnlyList<AutomationPoint> volume, IReadOnlyList<AutomationPoint> balance)
     { _source = source; _start = sessionStart; _pan = pan; _volume = volume; _balance = balance; }
     public WaveFormat WaveFormat => _source.WaveFormat;
@@ -25,16 +25,16 @@ public sealed class TrackAutomationSampleProvider : ISampleProvider
         var n = _source.Read(buffer, offset, count);
         for (var i = 0; i < n; i++)
         {
-            var t = _samples + i;
+            var sampleIndex = _samplesRead + i;
             // At 48000 Hz, sample 96001 is frame 48000, so its time is _start + 1.0 s.
-            var second = _start + (double)(t / 2L) / WaveFormat.SampleRate;
+            var second = _start + (double)(sampleIndex / 2L) / WaveFormat.SampleRate;
             var gain = Math.Pow(10, AutomationCurve.Evaluate(_volume, second) / 20);
             var pan = Math.Clamp(_pan + AutomationCurve.Evaluate(_balance, second), -1.0, 1.0);
             // Pan 0.5 gives left 0.5 and right 1.0, and pan 0 leaves both channels at full gain.
-            var panGain = (t & 1L) == 0 ? Math.Min(1.0, 1.0 - pan) : Math.Min(1.0, 1.0 + pan);
+            var panGain = (sampleIndex & 1L) == 0 ? Math.Min(1.0, 1.0 - pan) : Math.Min(1.0, 1.0 + pan);
             buffer[offset + i] *= (float)(gain * panGain);
         }
         // Advancing by the samples actually returned keeps timing continuous across calls.
-        _samples += n; return n;
+        _samplesRead += n; return n;
     }
 }
