@@ -282,10 +282,10 @@ public sealed class EqualizerProcessor : IRealtimeSampleProcessor
             // The fade is half the range length, limited to between 0.1 ms and 4 ms. A 2 ms range
             // fades over 1 ms at each edge, so 0.5 ms after Start the mix is 0.5; long ranges fade
             // over 4 ms.
-            var resampleTrans = Math.Min(0.004, Math.Max(0.0001, length * 0.5));
+            var fadeSeconds = Math.Min(0.004, Math.Max(0.0001, length * 0.5));
 
-            var fadeIn = Math.Clamp((time - start) / resampleTrans, 0, 1);
-            var fadeOut = Math.Clamp((end - time) / resampleTrans, 0, 1);
+            var fadeIn = Math.Clamp((time - start) / fadeSeconds, 0, 1);
+            var fadeOut = Math.Clamp((end - time) / fadeSeconds, 0, 1);
 
             return Math.Min(fadeIn, fadeOut);
         }
@@ -296,8 +296,8 @@ public sealed class EqualizerProcessor : IRealtimeSampleProcessor
             int channels)
         {
             // Mono audio is processed whatever the target. Otherwise Left maps to channel 0, while
-            // Right and any other non-All value map to channel 1. Channels above 1 are processed
-            // only for All.
+            // Right and any other non-Stereo value map to channel 1. Channels above 1 are processed
+            // only for Stereo.
             if (channels <= 1 || target == AudioChannelTarget.Stereo)
             {
                 return true;
