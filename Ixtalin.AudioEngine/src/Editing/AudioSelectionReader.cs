@@ -11,7 +11,7 @@ using NAudio.Wave;
 
 namespace Ixtalin.AudioEngine.Editing;
 
-/// <summary>Read copied Range as Float.32 directly from Original.</summary>
+/// <summary>Reads the copied range as 32-bit float directly from the original file.</summary>
 public sealed class AudioSelectionReader : IAudioSelectionReader
 {
     public Task<AudioClipboardClip> ReadAsync(string filePath, TimeSpan start, TimeSpan end, AudioChannelTarget channelTarget, CancellationToken cancellationToken = default)

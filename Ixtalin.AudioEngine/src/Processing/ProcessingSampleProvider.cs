@@ -9,7 +9,7 @@ using NAudio.Wave;
 namespace Ixtalin.AudioEngine.Processing;
 
 /// <summary>
-/// Lê floats do arquivo de origem, aplica o plugin Realtime se houver e depois o estágio de saída master.
+/// Reads floats from the source file, applies the realtime plug-in if there is one, then the master output stage.
 /// </summary>
 internal sealed class ProcessingSampleProvider : ISampleProvider
 {
