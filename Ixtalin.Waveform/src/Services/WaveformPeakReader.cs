@@ -55,7 +55,7 @@ public sealed class WaveformPeakReader : IWaveformPeakReader
 
         // Each bucket starts at 64 frames. The width doubles every time the lists are halved, so
         // buckets added after a reduction cover the same span as the merged ones.
-        long framesPerInitialBucket = 64;
+        long framesPerBucket = 64;
         long totalFramesRead = 0;
 
         // The initial capacity is twice the peak count because the lists grow to that size before
@@ -173,14 +173,14 @@ public sealed class WaveformPeakReader : IWaveformPeakReader
                 // A full bucket is appended. Once the lists hold twice the target, for example
                 // 8192 buckets of 64 frames for a target of 4096, they merge into 4096 buckets of
                 // 128 frames, and new buckets then use 128 frames.
-                if (framesInBucket >= framesPerInitialBucket)
+                if (framesInBucket >= framesPerBucket)
                 {
                     FlushBucket();
 
                     if (leftMinimums.Count >= maxPeakCount * 2)
                     {
                         ReduceBuckets();
-                        framesPerInitialBucket *= 2;
+                        framesPerBucket *= 2;
                     }
                 }
             }
