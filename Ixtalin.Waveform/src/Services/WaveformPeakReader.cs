@@ -120,9 +120,7 @@ public sealed class WaveformPeakReader : IWaveformPeakReader
             {
                 int offset = frame * channelCount;
 
-                float inputLeft;
-                float inputRight;
-                ReadStereoFrame(buffer, offset, channelCount, out inputLeft, out inputRight);
+                ReadStereoFrame(buffer, offset, channelCount, out float inputLeft, out float inputRight);
 
                 // Each line is one low-pass step: the state moves the fraction alpha of the way
                 // toward the input.
