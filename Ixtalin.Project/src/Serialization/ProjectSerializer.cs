@@ -39,8 +39,8 @@ public sealed class ProjectSerializer
         finally { File.Delete(temporary); }
     }
     /// <summary>
-    /// For project /a/song.zal and source /x/kick.wav, this returns
-    /// song.zal.Medien/&lt;hash&gt;/kick.wav relative to /a.
+    /// For project /a/song.cres and source /x/kick.wav, this returns
+    /// song.cres.Medien/&lt;hash&gt;/kick.wav relative to /a.
     /// </summary>
     public async Task<string> StoreMediaAsync(string projectPath, string sourcePath, CancellationToken cancellationToken)
     {
