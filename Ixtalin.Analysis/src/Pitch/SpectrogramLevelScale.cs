@@ -18,8 +18,8 @@ public static class SpectrogramLevelScale
 
     public static double NormalizedToDb(float normalized)
     {
-        double clamped = Math.Pow(Math.Clamp(normalized, 0f, 1f), 1.0 / Gamma);
-        return FloorDb + clamped * (HotDb - FloorDb);
+        double linear = Math.Pow(Math.Clamp(normalized, 0f, 1f), 1.0 / Gamma);
+        return FloorDb + linear * (HotDb - FloorDb);
     }
 
     /// <summary>
