@@ -3,8 +3,7 @@
  * class with only the calls Ixtalin.Gpu makes, and the enums they take, whose values are the
  * OpenGL constants. No OpenGL renderer is rebuilt here: every call does nothing and returns a
  * neutral value (object names 0, uniform locations -1, queried integers 0, empty logs). Compile and
- * link status read as GL_TRUE, so the project's renderers run on. The pixel format of TexImage2D
- * takes PixelInternalFormat, because a GL type named PixelFormat would clash with WPF's.
+ * link status read as GL_TRUE, so the project's renderers run on.
  */
 namespace OpenTK.Graphics.OpenGL4;
 
@@ -49,7 +48,7 @@ public static class GL
     public static void ActiveTexture(TextureUnit texture) { }
     public static void BindTexture(TextureTarget target, int texture) { }
     public static void TexParameter(TextureTarget target, TextureParameterName parameter, int value) { }
-    public static void TexImage2D<T>(TextureTarget target, int level, PixelInternalFormat internalFormat, int width, int height, int border, PixelInternalFormat format, PixelType type, T[] pixels) where T : struct { }
+    public static void TexImage2D<T>(TextureTarget target, int level, PixelInternalFormat internalFormat, int width, int height, int border, PixelFormat format, PixelType type, T[] pixels) where T : struct { }
 }
 
 public enum ClearBufferMask { ColorBufferBit = 0x4000 }
@@ -70,4 +69,5 @@ public enum TextureMinFilter { Linear = 0x2601 }
 public enum TextureMagFilter { Linear = 0x2601 }
 public enum TextureWrapMode { ClampToEdge = 0x812F }
 public enum PixelInternalFormat { Rgba = 0x1908 }
+public enum PixelFormat { Rgba = 0x1908 }
 public enum PixelType { UnsignedByte = 0x1401 }

@@ -59,7 +59,7 @@ public sealed class GlTextureVboRenderer
         if (width <= 0 || height <= 0) return;
         EnsureInitialized();
         GL.BindTexture(TextureTarget.Texture2D, _texture);
-        GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, width, height, 0, PixelInternalFormat.Rgba, PixelType.UnsignedByte, pixels);
+        GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, width, height, 0, PixelFormat.Rgba, PixelType.UnsignedByte, pixels);
         GL.BindTexture(TextureTarget.Texture2D, 0);
         _hasTexture = true;
     }
