@@ -217,7 +217,7 @@ public sealed class GpuMultitrackTimelineControl : GLWpfControl
         var line = ToRgba(baseColor, (clip.Selected ? .98f : .72f) * muteAmount);
         var edge = ToRgba(baseColor, .03f * muteAmount);
         var fillColor = ToRgba(baseColor, (clip.Selected ? .48f : .34f) * muteAmount);
-        var clipDuration = waveform.Duration.TotalSeconds;
+        var waveformDuration = waveform.Duration.TotalSeconds;
 
         for (var i = 0; i < segments; i++)
         {
@@ -228,7 +228,7 @@ public sealed class GpuMultitrackTimelineControl : GLWpfControl
             // Maps timeline time to source time by subtracting the clip start, dividing by the
             // stretch ratio and adding the source offset. That result then becomes a waveform
             // index: 3 s into a 12 s waveform of 1201 points is index 300.
-            var sample = Math.Clamp((int)Math.Round(sourceTime / Math.Max(.001, clipDuration) * (waveform.Count - 1)), 0, waveform.Count - 1);
+            var sample = Math.Clamp((int)Math.Round(sourceTime / Math.Max(.001, waveformDuration) * (waveform.Count - 1)), 0, waveform.Count - 1);
             var leftMagnitude = Math.Clamp((double)Math.Max(Math.Abs(waveform.LeftMinimums[sample]), Math.Abs(waveform.LeftMaximums[sample])), 0, 1);
             var rightMagnitude = Math.Clamp((double)Math.Max(Math.Abs(waveform.RightMinimums[sample]), Math.Abs(waveform.RightMaximums[sample])), 0, 1);
             // Track gain, clip gain and the volume automation value are added in dB and then
