@@ -268,17 +268,17 @@ public sealed class GpuWaveformControl:GLWpfControl
         if(_pendingWaveform is null&&!CoversViewport(_uploadedWindow,data,screenWidth,visibleDuration,transport.viewStart,style))
         {
             // Covers about three viewport widths centred on the view. With a 120 s track, 30 s
-            // visible and view start 50, width is 90 and start is clamp(20, 0, 30) = 20, covering
+            // visible and view start 50, windowDuration is 90 and start is clamp(20, 0, 30) = 20, covering
             // 20 to 110 s. Near either end of the track the clamp moves the window inward rather
             // than shrinking it.
-            var width=Math.Min(duration,visibleDuration*3);
-            var start=Math.Clamp(transport.viewStart-visibleDuration,0,duration-width);
+            var windowDuration=Math.Min(duration,visibleDuration*3);
+            var start=Math.Clamp(transport.viewStart-visibleDuration,0,duration-windowDuration);
             // Margen lateral: permite panear sin reconstruir y cubre zoom-out.
-            var pixelWidth=Math.Clamp((int)Math.Ceiling(screenWidth*width/visibleDuration),screenWidth,5400);
+            var pixelWidth=Math.Clamp((int)Math.Ceiling(screenWidth*windowDuration/visibleDuration),screenWidth,5400);
             // Columns scale with the window's width: 1200 screen pixels × 90/30 = 3600. The count
             // is never below the screen width and is capped at 5400. The window value carries
             // everything the build reads, so the worker never touches dependency properties.
-            var window=new WaveformWindow(data,screenWidth,pixelWidth,start,width,visibleDuration,style);
+            var window=new WaveformWindow(data,screenWidth,pixelWidth,start,windowDuration,visibleDuration,style);
             _pendingWaveform=Task.Run(()=>PrepareWaveform(window));
         }
 
