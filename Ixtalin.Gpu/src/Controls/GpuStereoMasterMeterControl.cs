@@ -76,9 +76,9 @@ namespace Ixtalin.Gpu.Controls
         /// to -10 is WarningColor, -10 to 0 blends WarningColor into HotColor, and above 0 is
         /// ClipColor.
         /// </summary>
-        private const double BlueEndDb = -36.0;
-        private const double YellowStartDb = -14.0;
-        private const double YellowEndDb = -10.0;
+        private const double LowEndDb = -36.0;
+        private const double WarningStartDb = -14.0;
+        private const double WarningEndDb = -10.0;
         private const double ClipDb = 0.0;
         /// <summary>
         /// Bars fall at 42 dB/s, which is 0.7 dB per frame at 60 fps. Markers hold for 1.4 s and
@@ -249,7 +249,7 @@ namespace Ixtalin.Gpu.Controls
                 // Zero uses a tolerance and gets the clip colour so the 0 dBFS line stands out.
                 var isZero = Math.Abs(db) < 0.001;
                 // With the current table, -48, -18, -6, -3, 3 and 6 fall through to minor styling.
-                var isMajor = isZero || db == YellowStartDb || db == YellowEndDb || db == -24 || db == BlueEndDb || db == MinimumDb || db == MaximumDb;
+                var isMajor = isZero || db == WarningStartDb || db == WarningEndDb || db == -24 || db == LowEndDb || db == MinimumDb || db == MaximumDb;
                 var color = isZero ? clip : isMajor ? major : minor;
                 // Ticks run from -0.86 to 0.86, past both lanes, so they show above and below the
                 // bars.
@@ -275,10 +275,10 @@ namespace Ixtalin.Gpu.Controls
             // that end before they start. For -20 dB, zone one fills -60..-36 and zone two draws
             // -36..-20; the gradient spans only the drawn part, so the bar tip reaches full
             // MeterColor. Zones three and four are skipped.
-            DrawGradientRange(MinimumDb, Math.Min(clamped, BlueEndDb), yBottom, yTop, LowColor, LowColor, 0.94f);
-            DrawGradientRange(BlueEndDb, Math.Min(clamped, YellowStartDb), yBottom, yTop, LowColor, MeterColor, 0.95f);
-            DrawGradientRange(YellowStartDb, Math.Min(clamped, YellowEndDb), yBottom, yTop, WarningColor, WarningColor, 0.98f);
-            DrawGradientRange(YellowEndDb, Math.Min(clamped, ClipDb), yBottom, yTop, WarningColor, HotColor, 0.99f);
+            DrawGradientRange(MinimumDb, Math.Min(clamped, LowEndDb), yBottom, yTop, LowColor, LowColor, 0.94f);
+            DrawGradientRange(LowEndDb, Math.Min(clamped, WarningStartDb), yBottom, yTop, LowColor, MeterColor, 0.95f);
+            DrawGradientRange(WarningStartDb, Math.Min(clamped, WarningEndDb), yBottom, yTop, WarningColor, WarningColor, 0.98f);
+            DrawGradientRange(WarningEndDb, Math.Min(clamped, ClipDb), yBottom, yTop, WarningColor, HotColor, 0.99f);
             // The clip zone draws only above 0 dB.
             if (clamped > ClipDb)
             {
