@@ -245,8 +245,8 @@ public sealed class GpuWaveformControl:GLWpfControl
             AmplitudeOperations as IReadOnlyList<AmplitudeOperation>,
             EqualizerOperations as IReadOnlyList<EqualizerOperation>);
 
-        // No bloqueamos el hilo de UI esperando mins/maxs: consumimos la tarea
-        // solo cuando ya terminó y nunca cambiamos el estado lógico del dato.
+        // The UI thread never waits for mins/maxs: the task is taken only once it
+        // has finished, and the data's logical state is never changed.
         if(_pendingWaveform is { IsCompleted: true } pending)
         {
             // Cleared before the result is inspected, so a faulted build is simply dropped and the
@@ -583,9 +583,9 @@ public sealed class GpuWaveformControl:GLWpfControl
         return output;
     }
 
-    // La suavidad no vive en el shader; vive en la agregación antes de subir
-    // geometría. Zoom cercano => suavizado cero/fino; vista amplia => suavizado
-    // mayor. Así se reduce la dureza sin perder precisión cuando sobra detalle.
+    // Smoothness does not live in the shader; it lives in the aggregation before the
+    // geometry is uploaded. Close zoom => no or fine smoothing; wide view => stronger
+    // smoothing. That softens the line without losing precision where detail is plentiful.
     private static int GetAdaptiveSmoothingRadius(double sourcePointsPerPixel,int overviewRadius)
     {
         // Radius by source points per column: up to 6 gives 0, up to 14 gives 1, up to 36 gives 2
