@@ -43,7 +43,7 @@ public partial class MainWindow : Window
   // Closes windows whose track is no longer in the mix. ToArray is needed because Close raises
   // Closed, which removes entries from the dictionary during the loop.
   viewModel.Multitrack.Tracks.CollectionChanged+=(_,_)=>{
-   foreach(var owner in _effectWindows.ToArray())if(!viewModel.Multitrack.Tracks.Contains(owner.Key))owner.Value.Close();
+   foreach(var entry in _effectWindows.ToArray())if(!viewModel.Multitrack.Tracks.Contains(entry.Key))entry.Value.Close();
   };
   // lastVisibleState keeps the last non-minimized state, so a window closed while minimized still
   // saves whether it was maximized.
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
   {
    // Yielding first lets the cancelled Closing event finish before the confirmation starts.
    await Dispatcher.Yield();
-   var pageChoice=await viewModel.ConfirmArrangementChangeAsync();closeApproved=pageChoice!=null;}finally{checkingClose=false;}
+   var approvedContent=await viewModel.ConfirmArrangementChangeAsync();closeApproved=approvedContent!=null;}finally{checkingClose=false;}
    if(closeApproved)Close();return;}
    viewModel.CancelAllJobs();
    // RestoreBounds gives the normal-state bounds even when the window is maximized; if they are
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
  /// <summary>
  /// The effect catalog is refreshed only when the settings dialog returns true.
  /// </summary>
- private void OpenVstSettings(object sender,RoutedEventArgs e){var settings=new VstSettingsWindow(_settings){Owner=this};if(settings.ShowDialog()==true&&DataContext is MainWindowViewModel viewModel)viewModel.RefreshTrackEffectCatalog();}
+ private void OpenVstSettings(object sender,RoutedEventArgs e){var window=new VstSettingsWindow(_settings){Owner=this};if(window.ShowDialog()==true&&DataContext is MainWindowViewModel viewModel)viewModel.RefreshTrackEffectCatalog();}
  private void OpenTrackEffects(object sender,RoutedEventArgs e)
  {
   // Does nothing unless production is idle and the sender is bound to a track.

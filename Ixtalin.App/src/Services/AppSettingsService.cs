@@ -17,10 +17,10 @@ public sealed class AppSettingsService : IAppSettingsService
 
     public AppSettingsService()
     {
-        string roaming = Path.Combine(
+        string folder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Ixtalin");
-        _settingsPath = Path.Combine(roaming, "settings.json");
+        _settingsPath = Path.Combine(folder, "settings.json");
         _settings = Load();
     }
 

@@ -54,7 +54,7 @@ public sealed class GpuAnalysisFeed : IGpuAnalysisFeed, IDisposable
     /// The snapshot arrays are replaced whole and never mutated, so the worker always reads one
     /// consistent set without locking the processors.
     /// </summary>
-    private AmplitudeOperation[] _operationSnapshot = Array.Empty<AmplitudeOperation>();
+    private AmplitudeOperation[] _amplitudeOperationSnapshot = Array.Empty<AmplitudeOperation>();
     private EqualizerOperation[] _equalizerOperationSnapshot = Array.Empty<EqualizerOperation>();
 
     public GpuAnalysisFeed(
@@ -225,7 +225,7 @@ public sealed class GpuAnalysisFeed : IGpuAnalysisFeed, IDisposable
     private double GetPreviewGainDb(double timeSeconds)
     {
         if (!_masterPreviewEnabled || _amplitudeProcessor.IsBypassed) return 0;
-        var operations = Volatile.Read(ref _operationSnapshot);
+        var operations = Volatile.Read(ref _amplitudeOperationSnapshot);
         if (operations.Length == 0) return 0;
         var multiplier = AmplitudeMath.GetMultiplierAt(timeSeconds, operations);
         // The multiplier is converted to dB: 0.5 gives about -6.02 dB. A multiplier of 1e-6 or
@@ -249,7 +249,7 @@ public sealed class GpuAnalysisFeed : IGpuAnalysisFeed, IDisposable
     private void RefreshOperationSnapshot()
     {
         var snapshot = _amplitudeProcessor.Operations.ToArray();
-        Volatile.Write(ref _operationSnapshot, snapshot);
+        Volatile.Write(ref _amplitudeOperationSnapshot, snapshot);
         var equalizerSnapshot = _equalizerProcessor.Operations.ToArray();
         Volatile.Write(ref _equalizerOperationSnapshot, equalizerSnapshot);
     }

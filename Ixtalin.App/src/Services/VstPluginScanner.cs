@@ -192,7 +192,7 @@ internal static class VstPluginScanner
                     };
                     // Modules missing from previous start enabled; a known module keeps its stored
                     // flag.
-                    bool enabled = !previous.TryGetValue(module, out bool validation) || validation;
+                    bool enabled = !previous.TryGetValue(module, out bool storedEnabled) || storedEnabled;
                     found.TryAdd(module, new(Path.GetFileNameWithoutExtension(displayPath),
                         vst3 ? "VST3" : "VST2", architecture, module, enabled));
                     return;

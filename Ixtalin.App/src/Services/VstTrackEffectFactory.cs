@@ -71,16 +71,16 @@ internal sealed class VstTrackEffectFactory(IAppSettingsService settings) : Ixta
 
     internal static async Task<ThreadedVst3Wrapper> OpenAsync(IAppSettingsService settings, VstEffectSetting setting, int sampleRate = 48_000)
     {
-        var catalog = Available(settings).FirstOrDefault(item => string.Equals(item.Path, setting.ModulePath, StringComparison.OrdinalIgnoreCase));
-        if (catalog is null || !File.Exists(catalog.Path))
+        var entry = Available(settings).FirstOrDefault(item => string.Equals(item.Path, setting.ModulePath, StringComparison.OrdinalIgnoreCase));
+        if (entry is null || !File.Exists(entry.Path))
             throw new InvalidOperationException(setting.Name + " fehlt im aktiven VST3-x64-Katalog. Plugin installieren, suchen und aktivieren.");
 
-        var file = new FileInfo(catalog.Path);
+        var file = new FileInfo(entry.Path);
         var contents = file.Directory?.Parent;
         var bundle = contents?.Parent;
         // A module at Name.vst3/Contents/<folder>/file is loaded through its bundle directory
         // Name.vst3; any other layout loads the catalog path as it is.
-        var path = contents?.Name.Equals("Contents", StringComparison.OrdinalIgnoreCase) == true && bundle?.Extension.Equals(".vst3", StringComparison.OrdinalIgnoreCase) == true ? bundle.FullName : catalog.Path;
+        var path = contents?.Name.Equals("Contents", StringComparison.OrdinalIgnoreCase) == true && bundle?.Extension.Equals(".vst3", StringComparison.OrdinalIgnoreCase) == true ? bundle.FullName : entry.Path;
 
         var plugin = new ThreadedVst3Wrapper(null);
         try

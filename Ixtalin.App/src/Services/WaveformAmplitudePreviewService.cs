@@ -24,27 +24,27 @@ public sealed class WaveformAmplitudePreviewService : IWaveformAmplitudePreviewS
         if (operations.Count == 0)
             return source;
 
-        var maxSamples = source.Count;
+        var count = source.Count;
         var duration = Math.Max(0, source.Duration.TotalSeconds);
-        var leftMinimums = new float[maxSamples];
-        var leftMaximums = new float[maxSamples];
-        var rightMinimums = new float[maxSamples];
-        var rightMaximums = new float[maxSamples];
-        var leftBass = new float[maxSamples];
-        var leftMid = new float[maxSamples];
-        var leftHigh = new float[maxSamples];
-        var rightBass = new float[maxSamples];
-        var rightMid = new float[maxSamples];
-        var rightHigh = new float[maxSamples];
+        var leftMinimums = new float[count];
+        var leftMaximums = new float[count];
+        var rightMinimums = new float[count];
+        var rightMaximums = new float[count];
+        var leftBass = new float[count];
+        var leftMid = new float[count];
+        var leftHigh = new float[count];
+        var rightBass = new float[count];
+        var rightMid = new float[count];
+        var rightHigh = new float[count];
 
-        for (var index = 0; index < maxSamples; index++)
+        for (var index = 0; index < count; index++)
         {
             // Points are spread evenly from 0 to the duration, with the last one landing exactly
             // on it: 5 points over 2 s sit at 0, 0.5, 1, 1.5 and 2 s. A single point sits at 0,
             // and a negative duration puts every point at 0.
-            var time = maxSamples == 1
+            var time = count == 1
                 ? 0
-                : index / (double)(maxSamples - 1) * duration;
+                : index / (double)(count - 1) * duration;
 
             // Multipliers below zero are clamped to 0, so scaling never flips the sign of a point
             // and a minimum stays at or below its maximum.

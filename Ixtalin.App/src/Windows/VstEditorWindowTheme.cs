@@ -21,8 +21,8 @@ internal static class VstEditorWindowTheme
         var found = IntPtr.Zero;
         EnumWindows((window, _) =>
         {
-            GetWindowThreadProcessId(window, out var process);
-            if (process != Environment.ProcessId || !IsWindowVisible(window))
+            GetWindowThreadProcessId(window, out var processId);
+            if (processId != Environment.ProcessId || !IsWindowVisible(window))
                 return true;
             var text = new StringBuilder(title.Length + 2);
             if (GetWindowText(window, text, text.Capacity) != title.Length || text.ToString() != title)
