@@ -69,7 +69,6 @@ public sealed class EqualizerResponseControl : FrameworkElement
             return;
         }
 
-        Rect plot = new(0, 0, ActualWidth, ActualHeight);
         // CloneCurrentValue gives a modifiable copy, so the opacity change never reaches the bound
         // brush; the default system brushes are frozen and could not be changed directly.
         Brush gridBrush = GridBrush.CloneCurrentValue();

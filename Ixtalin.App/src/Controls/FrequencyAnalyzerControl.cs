@@ -111,8 +111,7 @@ public sealed class FrequencyAnalyzerControl : FrameworkElement
         }
         if (geometry.CanFreeze) geometry.Freeze();
 
-        LinearGradientBrush fill = CreateSpectrumGradient();
-        dc.DrawGeometry(fill, null, geometry);
+        dc.DrawGeometry(CreateSpectrumGradient(), null, geometry);
 
         // A second, open figure repeats the points without the bottom edges, so the outline pen
         // traces only the spectrum itself.

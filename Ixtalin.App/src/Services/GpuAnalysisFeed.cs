@@ -248,10 +248,8 @@ public sealed class GpuAnalysisFeed : IGpuAnalysisFeed, IDisposable
 
     private void RefreshOperationSnapshot()
     {
-        var snapshot = _amplitudeProcessor.Operations.ToArray();
-        Volatile.Write(ref _amplitudeOperationSnapshot, snapshot);
-        var equalizerSnapshot = _equalizerProcessor.Operations.ToArray();
-        Volatile.Write(ref _equalizerOperationSnapshot, equalizerSnapshot);
+        Volatile.Write(ref _amplitudeOperationSnapshot, _amplitudeProcessor.Operations.ToArray());
+        Volatile.Write(ref _equalizerOperationSnapshot, _equalizerProcessor.Operations.ToArray());
     }
 
     /// <summary>

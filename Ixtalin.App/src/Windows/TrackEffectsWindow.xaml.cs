@@ -42,7 +42,7 @@ public partial class TrackEffectsWindow:Window{
  /// New effects start unbypassed with no stored parameters and go last, so they are applied after
  /// all others.
  /// </summary>
- private void Add(VstPluginEntry?entry){if(entry is null)return;var setting=new VstEffectSetting(entry.Name,entry.Path,false,Array.Empty<VstParameterSetting>());_effects.Add(setting);EffectList.SelectedIndex=_effects.Count-1;CommitChain();}
+ private void Add(VstPluginEntry?entry){if(entry is null)return;_effects.Add(new VstEffectSetting(entry.Name,entry.Path,false,Array.Empty<VstParameterSetting>()));EffectList.SelectedIndex=_effects.Count-1;CommitChain();}
  private async void EditEffect(object sender,RoutedEventArgs e)=>await EditEffectAsync(EffectList.SelectedIndex);
  /// <summary>
  /// The index comes from the clicked row's container rather than from the current selection.
