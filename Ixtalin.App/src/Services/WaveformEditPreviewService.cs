@@ -82,7 +82,7 @@ public sealed class WaveformEditPreviewService : IWaveformEditPreviewService
 
     /// <summary>
     /// Zeroes the minimum, maximum and three band values of the targeted channels at every index in
-    /// the end-exclusive range; a target other than Both, Left or Right clears nothing.
+    /// the end-exclusive range; a target other than Stereo, Left or Right clears nothing.
     /// </summary>
     private static void ApplyMute(
         AudioChannelTarget target,
