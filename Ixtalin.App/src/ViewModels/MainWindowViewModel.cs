@@ -2868,7 +2868,7 @@ public sealed class MainWindowViewModel : ObservableObject
         if (!ProductionIdle || Multitrack.MediaPool.Any(m => m.IsLoading)) return;
         try
         {
-            var protect = Multitrack.ReferencedFiles().Cast<string>().Concat(_editHistory.States.Select(s => s.FilePath))
+            var protect = Multitrack.ReferencedFiles().Concat(_editHistory.States.Select(s => s.FilePath))
                 .Concat([CurrentFile?.FilePath, _renderComparison?.Before, _renderComparison?.After,
                     _renderComparison?.Edits.FilePath, VocalCorrectedPath, VocalMixPath]);
             var report = ResultsCleanup.Run(_jobs.ResultsRoot, protect);
@@ -3169,7 +3169,7 @@ public sealed class MainWindowViewModel : ObservableObject
         // AudioFileExporter.Formats.
         var format = formats[dialog.FilterIndex - 1];
         var destination = Path.GetFullPath(dialog.FileName);
-        var protectedPaths = Multitrack.ReferencedFiles().Cast<string>()
+        var protectedPaths = Multitrack.ReferencedFiles()
             .Concat(_editHistory.States.Select(state => state.FilePath)).Append(CurrentFile?.FilePath);
         string? problem = null;
         // Picking the MP3 filter and typing "take.wav" is refused, and so is choosing the loaded
