@@ -937,8 +937,7 @@ public sealed class MainWindowViewModel : ObservableObject
         {
             if (SetProperty(ref _waveformZoom, Math.Clamp(value, 1.0, 256.0)))
             {
-                var zooming = _playback.IsPlaying && _waveformZoom > 1.0001;
-                SetWaveformAutoFollowActive(zooming);
+                SetWaveformAutoFollowActive(_playback.IsPlaying && _waveformZoom > 1.0001);
                 if (_waveformAutoFollowActive)
                 {
                     UpdateWaveformAutoFollow(_playback.Position.TotalSeconds);
@@ -1292,8 +1291,7 @@ public sealed class MainWindowViewModel : ObservableObject
 
         try
         {
-            var info = await _fileProbe.ProbeAsync(file);
-            CurrentFile = info;
+            CurrentFile = await _fileProbe.ProbeAsync(file);
             try
             {
                 // Playback and clipboard reads use a file prepared by the media cache. CurrentFile,

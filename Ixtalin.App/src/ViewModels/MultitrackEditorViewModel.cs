@@ -445,7 +445,7 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     {
         if (_redo.Count is 0) return; _undo.Push(CaptureSnapshot()); RestoreSnapshot(_redo.Pop()); StatusText = "Mehrspur: Wiederholt."; RaiseSessionAudioChanged();
     }
-    private async Task AddMediaFromDialogAsync() { var paths = _fileDialog.SelectAudioFiles(); await ImportFilesAsync(paths); }
+    private async Task AddMediaFromDialogAsync() { await ImportFilesAsync(_fileDialog.SelectAudioFiles()); }
     private void AddTrack() { PushUndo(); Tracks.Add(CreateTrack("Track " + (Tracks.Count + 1))); RefreshScene(); StatusText = "Neue Audiospur angelegt."; RaiseSessionAudioChanged(); }
     /// <summary>
     /// The track view model receives RefreshScene and RaiseSessionAudioChanged as callbacks. Each
