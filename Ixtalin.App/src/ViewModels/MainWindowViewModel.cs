@@ -267,9 +267,9 @@ public sealed class MainWindowViewModel : ObservableObject
             // The playhead is read before switching workspaces because SelectWorkspace reloads
             // multitrack playback. The seek request afterwards moves the engine back to that
             // position.
-            var playback = Multitrack.PlayheadSeconds;
+            var playhead = Multitrack.PlayheadSeconds;
             SelectWorkspace(WorkspaceKind.Multitrack);
-            Multitrack.RequestSeek(playback);
+            Multitrack.RequestSeek(playhead);
             return new AudioJobResult([path], "Arrangement geöffnet: " + path, dir);
         }, title: "Arrangement öffnen", usesPython: false, completionMessage: "Arrangement geöffnet: " + path,
         createJobDirectory: false);
@@ -2866,10 +2866,10 @@ public sealed class MainWindowViewModel : ObservableObject
         if (!ProductionIdle || Multitrack.MediaPool.Any(m => m.IsLoading)) return;
         try
         {
-            var protect = Multitrack.ReferencedFiles().Concat(_editHistory.States.Select(s => s.FilePath))
+            var protectedPaths = Multitrack.ReferencedFiles().Concat(_editHistory.States.Select(s => s.FilePath))
                 .Concat([CurrentFile?.FilePath, _renderComparison?.Before, _renderComparison?.After,
                     _renderComparison?.Edits.FilePath, VocalCorrectedPath, VocalMixPath]);
-            var report = ResultsCleanup.Run(_jobs.ResultsRoot, protect);
+            var report = ResultsCleanup.Run(_jobs.ResultsRoot, protectedPaths);
             ProductionReport = $"Results aufgeräumt: {report.Deleted} Einträge gelöscht, " +
                 $"{report.Bytes / 1_048_576.0:0.0} MB freigegeben.\n{report.Retained} Einträge bleiben erhalten " +
                 "(geladene Dateien, Medien-Pool, Verlauf oder Verknüpfungen)." +
@@ -2967,7 +2967,7 @@ public sealed class MainWindowViewModel : ObservableObject
             // value of false reports an incomplete backend; a missing property or missing
             // measurements count as ready.
             JobMessage = title.Contains("Backend")
-                ? result.Measurements is { } m && m.TryGetProperty("startup_ready", out var ready) && !ready.GetBoolean()
+                ? result.Measurements is { } measurements && measurements.TryGetProperty("startup_ready", out var ready) && !ready.GetBoolean()
                     ? "Backend unvollständig · Details unter Hilfe → Backend prüfen."
                     : "Backend bereit · Prüfung / Einrichtung abgeschlossen."
                 : completionMessage ?? "Fertig. Ergebnis und Bericht gespeichert.";
@@ -3360,21 +3360,21 @@ public sealed class MainWindowViewModel : ObservableObject
                 _toolLocator.Locate().FfmpegPath, progress, token);
             // The check's measurements must be present; reading the value of a missing one throws,
             // and the error dialog shows it.
-            var m = inspection.Measurements!.Value;
-            if (m.GetProperty("startup_ready").GetBoolean()) return inspection;
-            var pkgs = m.GetProperty("missing_packages").EnumerateArray().Select(p => p.GetString()!).ToArray();
-            var models = m.GetProperty("missing_models").EnumerateArray().Select(model => model.GetProperty("name").GetString()!).ToArray();
-            var info = (pkgs.Length == 0 ? "" : "Pakete: " + string.Join(", ", pkgs) + "\n")
+            var measurements = inspection.Measurements!.Value;
+            if (measurements.GetProperty("startup_ready").GetBoolean()) return inspection;
+            var packages = measurements.GetProperty("missing_packages").EnumerateArray().Select(p => p.GetString()!).ToArray();
+            var models = measurements.GetProperty("missing_models").EnumerateArray().Select(model => model.GetProperty("name").GetString()!).ToArray();
+            var info = (packages.Length == 0 ? "" : "Pakete: " + string.Join(", ", packages) + "\n")
                 + (models.Length == 0 ? "" : "Modelle: " + string.Join(", ", models) + "\n");
-            if (!m.GetProperty("ffmpeg_ready").GetBoolean())
+            if (!measurements.GetProperty("ffmpeg_ready").GetBoolean())
                 MessageBox.Show(System.Windows.Application.Current.MainWindow, "FFmpeg fehlt oder kann nicht gestartet werden. Bitte Tools/ffmpeg.exe bereitstellen.\n" + info,
                     "Ixtalin · Backend-Prüfung", MessageBoxButton.OK, MessageBoxImage.Information);
             else if (MessageBox.Show(System.Windows.Application.Current.MainWindow, info + "\nFehlende Pakete und Trennmodelle jetzt herunterladen/einrichten?\n" +
                 "Die beiden Vocal-Zusatzmodelle benötigen bei erstmaligem Download zusammen etwa 1,8 GB.",
                 "Ixtalin · Backend vervollständigen", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                if (pkgs.Length > 0)
-                    await _jobs.RunAsync("setup-missing", null, new { missingPackages = pkgs }, null, dir,
+                if (packages.Length > 0)
+                    await _jobs.RunAsync("setup-missing", null, new { missingPackages = packages }, null, dir,
                         _toolLocator.Locate().FfmpegPath, progress, token);
                 inspection = await _jobs.RunAsync("prepare-models", null, null, null, dir,
                     _toolLocator.Locate().FfmpegPath, progress, token);
