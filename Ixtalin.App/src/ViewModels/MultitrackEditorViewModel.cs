@@ -249,19 +249,19 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     /// </summary>
     public void AddClipFromPool(string filePath, int trackIndex, double startSeconds)
     {
-        var pool = MediaPool.FirstOrDefault(item => string.Equals(item.FilePath, filePath, StringComparison.OrdinalIgnoreCase));
-        if (pool?.Waveform is null) return;
+        var poolItem = MediaPool.FirstOrDefault(item => string.Equals(item.FilePath, filePath, StringComparison.OrdinalIgnoreCase));
+        if (poolItem?.Waveform is null) return;
         PushUndo();
         // Tracks can be empty after RemoveEmptyTracks or RemoveTrack.
         if (Tracks.Count is 0) Tracks.Add(CreateTrack("Spur 1"));
         trackIndex = Math.Clamp(trackIndex, 0, Tracks.Count - 1);
         ClearSelection(false);
         // The start time is snapped. A blank playback path falls back to the original file.
-        var model = new AudioClip { SourceFile = pool.FilePath, PlaybackFile = string.IsNullOrWhiteSpace(pool.PlaybackFilePath) ? pool.FilePath : pool.PlaybackFilePath, Name = Path.GetFileNameWithoutExtension(pool.Name), TimelinePosition = TimeSpan.FromSeconds(Snap(startSeconds)), SourceOffset = TimeSpan.Zero, SourceDuration = pool.Duration, StretchRatio = 1 };
+        var model = new AudioClip { SourceFile = poolItem.FilePath, PlaybackFile = string.IsNullOrWhiteSpace(poolItem.PlaybackFilePath) ? poolItem.FilePath : poolItem.PlaybackFilePath, Name = Path.GetFileNameWithoutExtension(poolItem.Name), TimelinePosition = TimeSpan.FromSeconds(Snap(startSeconds)), SourceOffset = TimeSpan.Zero, SourceDuration = poolItem.Duration, StretchRatio = 1 };
         // The clip goes into both the view model list and the model list, like every other edit.
         // The new clip becomes the only selection.
-        var clip = CreateClip(model, pool); clip.IsSelected = true; Tracks[trackIndex].Clips.Add(clip); Tracks[trackIndex].Model.Clips.Add(model); _stretchUndoArmed = false; _fadeUndoArmed = null;
-        NotifySelectionChanged(); RefreshScene(); StatusText = pool.Name + " auf " + Tracks[trackIndex].Name + " eingefügt."; RaiseSessionAudioChanged();
+        var clip = CreateClip(model, poolItem); clip.IsSelected = true; Tracks[trackIndex].Clips.Add(clip); Tracks[trackIndex].Model.Clips.Add(model); _stretchUndoArmed = false; _fadeUndoArmed = null;
+        NotifySelectionChanged(); RefreshScene(); StatusText = poolItem.Name + " auf " + Tracks[trackIndex].Name + " eingefügt."; RaiseSessionAudioChanged();
     }
 
     /// <summary>
@@ -271,10 +271,10 @@ public sealed class MultitrackEditorViewModel : ObservableObject
     public async Task InsertVocalInFreeTrackAsync(string path)
     {
         await ImportFilesAsync([path]);
-        var pool = MediaPool.FirstOrDefault(item => string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase));
+        var poolItem = MediaPool.FirstOrDefault(item => string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase));
         // The pool item is missing a waveform when preparation failed, and that is reported as an
         // exception.
-        if (pool?.Waveform is null) throw new IOException("Vocal-Ergebnis konnte nicht geladen werden.");
+        if (poolItem?.Waveform is null) throw new IOException("Vocal-Ergebnis konnte nicht geladen werden.");
         PushUndo(); ClearSelection(false);
         // Picks the first track left fully neutral. It has no clips and no automation, is not
         // muted, soloed or armed, has role Other or Lead Vocals, and has volume and pan within
@@ -284,8 +284,8 @@ public sealed class MultitrackEditorViewModel : ObservableObject
         target.Name = "Vocal · " + Path.GetFileNameWithoutExtension(path); target.Role = "Lead Vocals";
         // PlaybackFile is taken from the pool as is. A blank value is resolved to SourceFile by
         // BuildPlaybackPlan.
-        var model = new AudioClip { SourceFile = pool.FilePath, PlaybackFile = pool.PlaybackFilePath, Name = Path.GetFileNameWithoutExtension(path), TimelinePosition = TimeSpan.Zero, SourceOffset = TimeSpan.Zero, SourceDuration = pool.Duration, StretchRatio = 1 };
-        var clip = CreateClip(model, pool); clip.IsSelected = true; target.Clips.Add(clip); target.Model.Clips.Add(model);
+        var model = new AudioClip { SourceFile = poolItem.FilePath, PlaybackFile = poolItem.PlaybackFilePath, Name = Path.GetFileNameWithoutExtension(path), TimelinePosition = TimeSpan.Zero, SourceOffset = TimeSpan.Zero, SourceDuration = poolItem.Duration, StretchRatio = 1 };
+        var clip = CreateClip(model, poolItem); clip.IsSelected = true; target.Clips.Add(clip); target.Model.Clips.Add(model);
         NotifySelectionChanged(); RefreshScene(); RaiseSessionAudioChanged(); StatusText = "Vocal-Ergebnis auf freie Spur übernommen (ab 0:00).";
     }
 
@@ -297,13 +297,13 @@ public sealed class MultitrackEditorViewModel : ObservableObject
         var files = paths.ToArray(); await ImportFilesAsync(files);
         // Aligned with the files in input order. Any missing or failed item throws before undo is
         // pushed, so the session is left unchanged.
-        var pool = files.Select(file => MediaPool.FirstOrDefault(p => string.Equals(p.FilePath, file, StringComparison.OrdinalIgnoreCase))).ToArray();
-        if (pool.Any(source => source?.Waveform is null)) throw new IOException("Ein Ergebnis konnte nicht in den Medien-Pool geladen werden.");
+        var poolItems = files.Select(file => MediaPool.FirstOrDefault(p => string.Equals(p.FilePath, file, StringComparison.OrdinalIgnoreCase))).ToArray();
+        if (poolItems.Any(source => source?.Waveform is null)) throw new IOException("Ein Ergebnis konnte nicht in den Medien-Pool geladen werden.");
         PushUndo(); ClearSelection(false);
         // All clips share one new group id, so clicking any one of them in SelectClip selects the
         // whole set.
         var group = Guid.NewGuid();
-        foreach (var source in pool)
+        foreach (var source in poolItems)
         {
             var stem = Path.GetFileNameWithoutExtension(source!.FilePath);
             var track = CreateTrack(prefix + " · " + stem);
