@@ -3,6 +3,8 @@
  * (stubs/winmm): transport, meters of the mix, playing to the end, and a failing effect factory
  * that leaves a warning while playback goes on. The bodies run on the thread pool, off xunit's
  * synchronization context, so the device's stop event does not wait for a free test thread.
+ * Both playback classes run in the "Playback" collection, after and apart from the other tests, so
+ * their real-time checks are not skewed by the CPU load of parallel FFmpeg jobs.
  */
 using System.Diagnostics;
 using Ixtalin.AudioEngine.Playback;
@@ -10,6 +12,10 @@ using Ixtalin.Core.Audio;
 
 namespace Ixtalin.Tests.Playback;
 
+[CollectionDefinition("Playback", DisableParallelization = true)]
+public sealed class PlaybackCollection;
+
+[Collection("Playback")]
 public sealed class MultitrackPlaybackTests
 {
     // One second on two tracks: 0.5 in the middle and 0.25 panned hard right, so the mix reads

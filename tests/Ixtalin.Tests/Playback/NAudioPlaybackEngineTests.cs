@@ -14,6 +14,7 @@ using Ixtalin.DSP.Equalizer;
 
 namespace Ixtalin.Tests.Playback;
 
+[Collection("Playback")]
 public sealed class NAudioPlaybackEngineTests
 {
     private readonly AmplitudeProcessor _amplitude = new();
