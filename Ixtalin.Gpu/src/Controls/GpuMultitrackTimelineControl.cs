@@ -235,12 +235,11 @@ public sealed class GpuMultitrackTimelineControl : GLWpfControl
             // turned into a linear factor. A total of -6 dB gives about 0.5.
             var automatedGain = Math.Pow(10, (track.GainDb + clip.GainDb + AutomationCurve.Evaluate(track.VolumeAutomation, timelineTime)) / 20.0);
             var automatedPan = Math.Clamp(track.Pan + AutomationCurve.Evaluate(track.PanAutomation, timelineTime), -1, 1);
-            var localTime = timelineTime - clip.StartSeconds;
             var fadeMultiplier = 1.0;
             // Fades scale linearly. With a 2 s fade in, a point 0.5 s into the clip gets 0.25, and
             // a point that lies inside both fades gets the product of the two.
-            if (clip.FadeInSeconds > 0) fadeMultiplier *= Math.Clamp(localTime / clip.FadeInSeconds, 0, 1);
-            if (clip.FadeOutSeconds > 0) fadeMultiplier *= Math.Clamp((clip.DurationSeconds - localTime) / clip.FadeOutSeconds, 0, 1);
+            if (clip.FadeInSeconds > 0) fadeMultiplier *= Math.Clamp(clipTime / clip.FadeInSeconds, 0, 1);
+            if (clip.FadeOutSeconds > 0) fadeMultiplier *= Math.Clamp((clip.DurationSeconds - clipTime) / clip.FadeOutSeconds, 0, 1);
             // Pan attenuates only the opposite side. A pan of -1 leaves left at full level and
             // sets right to 0, and a pan of 0 leaves both unchanged.
             leftMagnitude = Math.Clamp(leftMagnitude * automatedGain * Math.Min(1, 1 - automatedPan) * fadeMultiplier, 0, 1);
